@@ -231,7 +231,7 @@ namespace GarraRia.Devices
             {
                 try
                 {
-                    if (All.All(d => d.Status != DeviceStatus.Polling) || (DateTime.UtcNow - started).TotalSeconds >= maxSeconds)
+                    if (All.All(d => d.Status != DeviceStatus.Connecting) || (DateTime.UtcNow - started).TotalSeconds >= maxSeconds)
                     {
                         timer.Stop();
                         var problems = Problems();

@@ -243,10 +243,10 @@ public partial class OrderDetailDialog
     private void OnCancelOrder(object sender, RoutedEventArgs e)
     {
         if (!Prompt.Confirm(Loc.F("Orders.CancelConfirm", _order.DisplayNumber), Loc.T("Orders.CancelOrder"),
-                            danger: true, confirm: Loc.T("Orders.CancelOrder"))) return;
+                            danger: true, okText: Loc.T("Orders.CancelOrder"))) return;
         var approver = ManagerPinDialog.Authorize(Loc.F("Orders.CancelNeedsManager", _order.DisplayNumber));
         if (approver == null) return;
-        if (Prompt.Try(() => AppHost.Services.Orders.Cancel(_orderId, approvedBy: approver)))
+        if (Prompt.Try(() => AppHost.Services.Orders.Cancel(_orderId, null, approver)))
         {
             Log.Info("Order " + _order.OrderNumber + " cancelled, approved by " + approver.Username
                      + " (signed in: " + AppHost.CurrentUser?.Username + ")");
@@ -256,7 +256,7 @@ public partial class OrderDetailDialog
 
     private async void OnRefund(object sender, RoutedEventArgs e)
     {
-        if (!Prompt.Confirm(Loc.F("Orders.RefundConfirm", _order.DisplayNumber, Loc.Money(_order.TotalAmount)), Loc.T("Orders.Refund"), danger: true, confirm: Loc.T("Orders.Refund"))) return;
+        if (!Prompt.Confirm(Loc.F("Orders.RefundConfirm", _order.DisplayNumber, Loc.Money(_order.TotalAmount)), Loc.T("Orders.Refund"), danger: true, okText: Loc.T("Orders.Refund"))) return;
 
         // A sale is rung up by whoever serves the table, but reversing one is a manager's call.
         var reason = InputDialog.Ask(Loc.T("Orders.Refund"), Loc.T("Orders.RefundReason"), maxLength: 200);
@@ -306,7 +306,7 @@ public partial class OrderDetailDialog
 
     private void VoidItem(OrderItem item)
     {
-        if (!Prompt.Confirm(Loc.F("Orders.VoidConfirm", item.ItemName), Loc.T("Orders.VoidItem"), danger: true, confirm: Loc.T("Orders.VoidItem"))) return;
+        if (!Prompt.Confirm(Loc.F("Orders.VoidConfirm", item.ItemName), Loc.T("Orders.VoidItem"), danger: true, okText: Loc.T("Orders.VoidItem"))) return;
         var approver = ManagerPinDialog.Authorize(Loc.F("Orders.VoidNeedsManager", item.ItemName));
         if (approver == null) return;
         if (Prompt.Try(() => AppHost.Services.Orders.VoidItem(item.Id, approver)))

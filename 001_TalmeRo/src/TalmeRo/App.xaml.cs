@@ -166,7 +166,7 @@ namespace GarraRia
             catch (ApplicationException) { }
             _singleInstance?.Dispose();
             _singleInstance = null;
-            Process.Start(Assembly.GetEntryAssembly()!.Location);
+            Process.Start(Environment.ProcessPath!);
             Shutdown();
         }
 

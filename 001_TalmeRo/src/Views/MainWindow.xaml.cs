@@ -17,11 +17,11 @@ namespace GarraRia.Views
     {
         private static readonly System.Collections.Generic.Dictionary<string, UserRole> RequiredRole = new System.Collections.Generic.Dictionary<string, UserRole>
         {
-            ["dashboard"] = UserRole.Cashier,
-            ["tables"] = UserRole.Cashier,
-            ["pos"] = UserRole.Cashier,
-            ["orders"] = UserRole.Cashier,
-            ["members"] = UserRole.Cashier,
+            ["dashboard"] = UserRole.Waiter,
+            ["tables"] = UserRole.Waiter,
+            ["pos"] = UserRole.Waiter,
+            ["orders"] = UserRole.Waiter,
+            ["members"] = UserRole.Waiter,
             ["menu"] = UserRole.Manager,
             ["reports"] = UserRole.Manager,
             ["settings"] = UserRole.Admin,
@@ -389,7 +389,7 @@ namespace GarraRia.Views
                 ReleaseInfo release;
                 try
                 {
-                    release = await UpdateChecker.GetLatestAsync("https://download.example/", "elletor-restaurant.json", AppInfo.Version);
+                    release = await UpdateChecker.GetLatestAsync(AppInfo.UpdateBaseUrl, AppInfo.UpdateFile, AppInfo.Version);
                 }
                 catch (Exception ex)
                 {
@@ -414,7 +414,7 @@ namespace GarraRia.Views
                 }
                 try
                 {
-                    System.Diagnostics.Process.Start(AppInfo.InstallerUrl(release.Version));
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(AppInfo.InstallerUrl(release.Version)) { UseShellExecute = true });
                 }
                 catch (Exception ex)
                 {

@@ -151,7 +151,7 @@ namespace GarraRia.Core.Services
 
         private static void RequireManager(User by)
         {
-            if (by == null || by.Role < RoleType.Manager) throw new BusinessException("Error.ManagerRequired");
+            if (by == null || by.Role < UserRole.Manager) throw new BusinessException("Error.ManagerRequired");
         }
 
         /// <summary>

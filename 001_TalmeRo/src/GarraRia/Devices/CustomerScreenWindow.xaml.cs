@@ -52,8 +52,8 @@ namespace GarraRia.Devices
 
             IdlePanel.Visibility = s.Mode == DisplayMode.Idle ? Visibility.Visible : Visibility.Collapsed;
             ClosedPanel.Visibility = s.Mode == DisplayMode.Closed ? Visibility.Visible : Visibility.Collapsed;
-            SalePanel.Visibility = (s.Mode == DisplayMode.Sale || s.Mode == DisplayMode.DueChange
-                                    || s.Mode == DisplayMode.Change) ? Visibility.Visible : Visibility.Collapsed;
+            SalePanel.Visibility = (s.Mode == DisplayMode.Order || s.Mode == DisplayMode.Bill
+                                    || s.Mode == DisplayMode.Paid) ? Visibility.Visible : Visibility.Collapsed;
 
             if (s.Mode == DisplayMode.Idle)
             {
@@ -96,12 +96,12 @@ namespace GarraRia.Devices
                 if (s.Tip != 0) AddRow(Loc.T("Order.Tip"), Loc.Money(s.Tip));
             }
 
-            TotalLabel.Text = s.Mode == DisplayMode.DueChange ? Loc.T("Display.Due")
-                            : s.Mode == DisplayMode.Sale ? Loc.T("Display.Total")
+            TotalLabel.Text = s.Mode == DisplayMode.Bill ? Loc.T("Display.Due")
+                            : s.Mode == DisplayMode.Order ? Loc.T("Display.Total")
                             : Loc.T("Display.ThankYou");
             TotalText.Text = Loc.Money(s.Total);
 
-            ChangePanel.Visibility = s.Mode == DisplayMode.Change ? Visibility.Visible : Visibility.Collapsed;
+            ChangePanel.Visibility = s.Mode == DisplayMode.Paid ? Visibility.Visible : Visibility.Collapsed;
             PaidLabel.Text = Loc.T("Display.Paid");
             PaidText.Text = Loc.Money(s.Paid);
             ChangeLabel.Text = Loc.T("Display.Change");

@@ -59,6 +59,9 @@ namespace GarraRia.Infrastructure
                     from = monthStart.AddMonths(-1);
                     to = monthStart;
                     break;
+                case "year":
+                    from = new DateTime(today.Year, 1, 1);
+                    break;
                 case "last7":
                     from = today.AddDays(-6);
                     break;

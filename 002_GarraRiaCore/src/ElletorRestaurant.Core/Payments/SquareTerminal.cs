@@ -46,6 +46,24 @@ namespace GarraRia.Core.Payments
         private readonly bool _skipReceiptScreen;
         private readonly int _deadlineMinutes;
 
+        /// <summary>The handler is null in the program, which then talks to Square itself.</summary>
+        public SquareTerminal(DeviceSetup setup, HttpMessageHandler handler) : base(setup, Describe(setup))
+        {
+            _http = new HttpClient(handler ?? new HttpClientHandler());
+            _http.BaseAddress = new Uri(string.Equals(setup.Get(OptEnvironment), Sandbox, StringComparison.OrdinalIgnoreCase)
+                ? "https://connect.squareupsandbox.com/" : "https://connect.squareup.com/");
+            if (setup.Get(OptAccessToken) != null)
+                _http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", setup.Get(OptAccessToken));
+            _http.DefaultRequestHeaders.Add("Square-Version", ApiVersion);
+            _locationId = setup.Get(OptLocationId);
+            _deviceId = setup.Get(OptDeviceId);
+            _skipReceiptScreen = setup.Bool(OptSkipReceiptScreen, false);
+            _deadlineMinutes = setup.Int(OptDeadlineMinutes, 5);
+            PollInterval = TimeSpan.FromSeconds(2);
+            MaxPollFailures = 5;
+            CancelWait = TimeSpan.FromSeconds(30);
+        }
+
         private static string Describe(DeviceSetup s)
         {
             return string.Equals(s.Get(OptEnvironment), Sandbox, StringComparison.OrdinalIgnoreCase)

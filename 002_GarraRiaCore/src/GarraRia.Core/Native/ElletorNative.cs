@@ -28,8 +28,6 @@ namespace GarraRia.Core.Native
 
         private static bool? _loaded;
 
-        [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern IntPtr LoadLibrary(string fileName);
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)] private static extern int elletor_abi_version();
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)] private static extern int elletor_bill(byte[] input, byte[] output, int cap);
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)] private static extern int elletor_discount(byte[] input, byte[] output, int cap);
@@ -54,10 +52,11 @@ namespace GarraRia.Core.Native
                         Environment.Is64BitProcess ? "x64" : "x86"), DllName + ".dll");
                     if (!File.Exists(path))
                         LoadError = path + " not found";
-                    else if (LoadLibrary(path) == IntPtr.Zero)
-                        LoadError = path + ": LoadLibrary failed (error " + Marshal.GetLastWin32Error() + ")";
+                    else if (!NativeLibrary.TryLoad(path, out IntPtr handle))
+                        LoadError = path + ": NativeLibrary.TryLoad failed";
                     else
                     {
+                        NativeLibrary.SetDllImportResolver(typeof(ElletorNative).Assembly, (name, assembly, search) => name == DllName ? handle : IntPtr.Zero);
                         try { int abi = elletor_abi_version(); if (abi != AbiVersion) LoadError = path + ": interface version " + abi + ", expected " + AbiVersion; }
                         catch (Exception ex) { LoadError = path + ": " + ex.Message; }
                     }

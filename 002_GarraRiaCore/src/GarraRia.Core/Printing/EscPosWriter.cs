@@ -55,6 +55,8 @@ namespace GarraRia.Core.Printing
         private readonly PrinterCharsets.Charset _charset;
         private readonly MemoryStream _ms = new MemoryStream();
 
+        static EscPosWriter() { Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); }   // code pages 437, 850, 1252... on .NET
+
         public EscPosWriter(string charset, int width)
         {
             _charset = PrinterCharsets.Find(charset);

@@ -239,6 +239,7 @@ namespace GarraRia.Core.Services
                 var order = 0;
                 foreach (var option in options)
                 {
+                    if (option.Id.IsBlank()) option.Id = Ids.New();   // a row the dialog has just added
                     option.GroupId = group.Id;
                     option.Name = option.Name.Trim();
                     option.SortOrder = order++;

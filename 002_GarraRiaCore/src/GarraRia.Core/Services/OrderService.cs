@@ -551,7 +551,7 @@ namespace GarraRia.Core.Services
                         cn.Execute(
                             "UPDATE members SET total_spent = MAX(0, total_spent - @total), " +
                             "visit_count = MAX(0, visit_count - 1), updated_at = @now WHERE id = @id",
-                            new { total = order.TotalAmount, now, member.Id }, tx);
+                            new { total = order.TotalAmount, now, id = member.Id }, tx);
                     }
                 }
 
@@ -702,12 +702,12 @@ namespace GarraRia.Core.Services
                     cn.Execute(
                         "UPDATE members SET total_spent = total_spent + @total, visit_count = visit_count + 1, " +
                         "last_visit_at = @now, updated_at = @now WHERE id = @id",
-                        new { total = amounts.Total, now, member.Id }, tx);
+                        new { total = amounts.Total, now, id = member.Id }, tx);
 
                     cn.Execute(
                         "UPDATE orders SET member_id = @mid, customer_name = @name, customer_phone = @phone, " +
                         "points_earned = @earned, points_redeemed = @redeem WHERE id = @orderId",
-                        new { mid = member.Id, member.Name, member.Phone, earned, redeem, orderId }, tx);
+                        new { mid = member.Id, name = member.Name, phone = member.Phone, earned, redeem, orderId }, tx);
                 }
 
                 FreeTable(cn, tx, order, "CLOSE", by);

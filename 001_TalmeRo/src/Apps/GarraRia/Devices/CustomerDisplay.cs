@@ -202,7 +202,7 @@ public static class CustomerDisplay
 
         // A missing monitor is an error state, not a stop: this runs again whenever the
         // display settings change, so the window comes back once the monitor is there.
-        var target = FindTarget(setup.Int("monitor"), out var reason);
+        var target = FindTarget(setup.Int("monitor", 0), out var reason);
         if (target is null) { CloseWindow(); SetStatus(DisplayStatus.Error, reason); return; }
 
         var folder = string.IsNullOrWhiteSpace(setup.Get("imageFolder")) ? DefaultFolder : setup.Get("imageFolder")!;

@@ -67,7 +67,7 @@ namespace GarraRia.Infrastructure
         public static bool CanExport => IsAtLeast(UserRole.Manager);
 
         /// <summary>Daily closing and cash actions — at least supervisor.</summary>
-        public static bool CanManage => IsAtLeast(UserRole.Supervisor);
+        public static bool CanManage => IsAtLeast(UserRole.Manager);
     }
 
     /// <summary>Small monthly file log next to the database, so a problem can be seen after the fact.</summary>

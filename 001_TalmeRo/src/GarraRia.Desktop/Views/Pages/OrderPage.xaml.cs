@@ -56,7 +56,7 @@ public partial class OrderPage
     {
         var svc = AppHost.Services.Menu;
         var categories = svc.Categories();
-        var items = svc.Items(availableOnly: true);
+        var items = svc.Items(onlyActive: true);
         var signature = MenuSignature(categories, items);
         if (signature == _menuSignature) return;
         _menuSignature = signature;
@@ -394,7 +394,7 @@ public partial class OrderPage
         Log.Info($"Order {order.OrderNumber} round {result.Round} ({lines.Count} lines) by {AppHost.CurrentUser?.Username}");
         _cart.Clear();
         ClearNotes();
-        PrintJobs.Kitchen(order.Id, fromLocalAction: true, openCashDrawer: false);
+        PrintJobs.Kitchen(order.Id, auto: true);
         Toast.Success(Loc.F(result.IsAppended ? "Order.RoundSent" : "Order.Sent", order.DisplayNumber, result.Round));
         if (_takeout) _takeout = false;   // takeout is one ticket, not a standing assignment
         RefreshTable();

@@ -40,7 +40,7 @@ namespace GarraRia.Views.Dialogs
 
             var menu = AppHost.Services.Menu;
             var categories = new List<CategoryChoice> { new CategoryChoice { Id = "", Name = Loc.T("Menu.NoCategory") } };
-            categories.AddRange(menu.Categories(withHidden: true).Select(c => new CategoryChoice { Id = c.Id, Name = c.DefaultName }));
+            categories.AddRange(menu.Categories(includeInactive: true).Select(c => new CategoryChoice { Id = c.Id, Name = c.DefaultName }));
             CategoryBox.ItemsSource = categories;
             CategoryBox.SelectedValue = _edit.CategoryId ?? "";
 
@@ -61,7 +61,7 @@ namespace GarraRia.Views.Dialogs
             ActiveBox.IsChecked = _edit.IsActive;
 
             var attached = _isNew ? new List<string>() : menu.ItemGroupIds(_edit.Id);
-            foreach (var group in menu.ModifierGroups(withHidden: false))
+            foreach (var group in menu.ModifierGroups(includeInactive: false))
             {
                 GroupChecks.Children.Add(new CheckBox
                 {

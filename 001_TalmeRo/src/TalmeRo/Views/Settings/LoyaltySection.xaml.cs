@@ -81,9 +81,9 @@ namespace GarraRia.Views.Settings
             int redeemSample = Loyalty.MaxRedeemable(store, 1000, sampleTotal);
 
             ExampleText.Text = Loc.F("Loyalty.ExampleEarn", Loc.Money(sampleTotal),
-                Loyalty.Earn(store, LoyaltyTier.Bronze, sampleTotal),
-                Loyalty.Earn(store, LoyaltyTier.Silver, sampleTotal),
-                Loyalty.Earn(store, LoyaltyTier.Gold, sampleTotal))
+                Loyalty.Earn(store, Loyalty.Standard, sampleTotal),
+                Loyalty.Earn(store, Loyalty.Silver, sampleTotal),
+                Loyalty.Earn(store, Loyalty.Gold, sampleTotal))
                 + "\n" + (redeemSample > 0
                     ? Loc.F("Loyalty.ExampleRedeem", 1000, Loc.Money(sampleTotal), redeemSample, Loc.Money(Loyalty.RedeemAmount(store, redeemSample)))
                     : Loc.F("Loyalty.ExampleNoRedeem", 1000, Loc.Money(sampleTotal)));

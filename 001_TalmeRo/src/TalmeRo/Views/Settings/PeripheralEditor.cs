@@ -201,7 +201,7 @@ namespace GarraRia.Views.Settings
 			var device = DeviceManager.Get( Role );
 			StatusText.Text = DeviceManager.StatusLine( device );
 			var color = device is null ? "Brush.TextMuted"
-			          : device.Status == DeviceStatus.Connected ? "Brush.Success"
+			          : device.Status == DeviceStatus.Online    ? "Brush.Success"
 			          : device.Status == DeviceStatus.Error     ? "Brush.Danger"
 			          : "Brush.Warning";
 			StatusDot.SetResourceReference( Shape.FillProperty, color );

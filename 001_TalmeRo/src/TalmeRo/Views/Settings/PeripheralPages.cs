@@ -65,7 +65,7 @@ namespace GarraRia.Views.Settings
 			var previous = CustomerDisplay.Current;
 			var sample = new Core.Models.CustomerDisplayState
 			{
-				Mode = Core.Models.DisplayMode.PostSale,
+				Mode = Core.Models.DisplayMode.Order,
 				Title = Loc.T( "Ticket.TestPrint" ),
 				ItemCount = 3,
 				Subtotal = 7.48m, Total = 7.48m,

@@ -59,6 +59,7 @@ namespace GarraRia.Core.Devices {
                         if (SendToReceiptPrinter == null) { throw new InvalidOperationException("No receipt printer is set up"); }
                         SendToReceiptPrinter(data);
                     }, "Receipt printer");
+                case LinkKinds.Spooler: return new PrinterLink(data => GarraRia.Core.Printing.RawPrinter.Send(new GarraRia.Core.Models.Printer { ConnectionType = "USB", UsbSystemName = setup.Get(DeviceFields.Printer) }, data), setup.Get(DeviceFields.Printer));
                 case LinkKinds.Serial: return new SerialLink(setup.Get(DeviceFields.Port), setup.Int(DeviceFields.Baud, 9600), setup.Int(DeviceFields.DataBits, 8), setup.Get(DeviceFields.Parity), setup.Get(DeviceFields.StopBits));
                 default: throw new InvalidOperationException("Profile " + setup.Profile.Id + ": link \"" + setup.Link + "\" is not supported by this device");
             }

@@ -39,7 +39,7 @@ namespace GarraRia.Views.Settings
         private void OnDelete(object sender, RoutedEventArgs e)
         {
             var user = Of(sender);
-            if (user.Role == UserRole.ADMIN)
+            if (user.Role == UserRole.Admin)
             {
                 Prompt.Error(Loc.T("Users.AdminAlwaysActive"));
                 return;

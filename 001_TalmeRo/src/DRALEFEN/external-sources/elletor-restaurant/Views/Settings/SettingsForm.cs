@@ -40,6 +40,26 @@ namespace GarraRia.Views.Settings
         /// </summary>
         public Func<Dictionary<string, string>, Action<string, string>, CancellationToken, Task<string>> Pair { get; set; }
 
+        /// <summary>
+        /// Builds one row per field from the saved values; rows whose condition is not met start hidden.
+        /// </summary>
+        public SettingsForm(IList<SettingField> fields, Dictionary<string, string> saved)
+        {
+            _fields = fields;
+            _saved = saved;
+            _group = "SettingsForm" + Guid.NewGuid().ToString("N") + ".";
+            _culture = Loc.CurrentCode;
+
+            var panel = new StackPanel();
+            foreach (var f in fields) panel.Children.Add(Build(f));
+            View = panel;
+            View.Loaded += OnLoaded;
+            View.Unloaded += OnUnloaded;
+
+            _ready = true;
+            UpdateVisibility();
+        }
+
         private string Label(SettingField f) => f.LabelKey != null ? Loc.T(f.LabelKey) : SettingFields.Text(f.Label, _culture, f.Key);
         private string Hint(SettingField f) => f.HintKey != null ? Loc.T(f.HintKey) : SettingFields.Text(f.Hint, _culture);
         private string OptionLabel(SettingOption o) => o.LabelKey != null ? Loc.T(o.LabelKey) : SettingFields.Text(o.Label, _culture, o.Value);

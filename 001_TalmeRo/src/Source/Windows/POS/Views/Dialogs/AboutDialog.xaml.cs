@@ -13,7 +13,7 @@ namespace GarraRia.Views.Dialogs
 			InitializeComponent();
 
 			VersionText.Text = Loc.F("About.Version", AppInfo.Version);
-			CompanyText.Text = "Example Systems Ltd.";
+			CompanyText.Text = AppInfo.Company;
 			OfflineText.Text = Loc.T("About.OfflineNote");
 			CopyrightText.Text = AppInfo.Copyright;
 
@@ -47,7 +47,7 @@ namespace GarraRia.Views.Dialogs
 		/// <summary>Opens the company website. Best-effort — there may be no browser to land on.</summary>
 		private void OnCompany(object sender, System.Windows.Input.MouseButtonEventArgs e)
 		{
-			try { Process.Start("https://elletor.example/"); } catch (Exception ex) { Log.Error("Open website", ex); }
+			try { Process.Start(new ProcessStartInfo(AppInfo.Website) { UseShellExecute = true }); } catch (Exception ex) { Log.Error("Open website", ex); }
 		}
 
 		private void OnKey(object sender, System.Windows.Input.KeyEventArgs e)

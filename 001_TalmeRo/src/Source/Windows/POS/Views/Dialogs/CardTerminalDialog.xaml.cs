@@ -75,7 +75,7 @@ namespace GarraRia.Views.Dialogs
 			catch (Exception ex)
 			{
 				Log.Error("Card terminal charge", ex);
-				result = new CardChargeResult { Status = CardTerminalStatus.Timeout, Message = ex.Message };
+				result = new CardChargeResult { Status = CardTerminalStatus.Unknown, Message = ex.Message };
 			}
 
 			_running = false;
@@ -87,12 +87,12 @@ namespace GarraRia.Views.Dialogs
 					Accept();
 					return;
 
-				case CardTerminalStatus.Aborted:
+				case CardTerminalStatus.Canceled:
 					_attempt.Renew();
 					SetState(Loc.T("CardTerminal.Canceled"), result.Message, waiting: false);
 					break;
 
-				case CardTerminalStatus.Timeout:
+				case CardTerminalStatus.Unknown:
 					// The outcome is unknown: the guest may or may not have been charged, so the
 					// key is kept and a manual record needs explicit confirmation.
 					_attempt.Unknown = true;
