@@ -21,7 +21,7 @@ namespace GarraRia.Core.Tests
         internal static User Waiter(TestStore s)
         {
             var w = new User { Username = "waiter", DisplayName = "Wally", Role = UserRole.Waiter };
-            s.Services.Users.Save(w, "waiter-pass", "2468");
+            s.Services.Users.Save(w, "waiter-pass");
             return w;
         }
 

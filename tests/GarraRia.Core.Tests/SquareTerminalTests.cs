@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Dapper;
 using GarraRia.Core.Devices;
+using GarraRia.Core.Models;
 using GarraRia.Core.Payments;
+using GarraRia.Core.Services;
 using GarraRia.Stubs;
 using Xunit;
 
@@ -26,7 +29,7 @@ namespace GarraRia.Core.Tests
                 { SquareTerminal.OptEnvironment, SquareTerminal.Sandbox }, { SquareTerminal.OptAccessToken, token },
                 { SquareTerminal.OptLocationId, _location }, { SquareTerminal.OptDeviceId, deviceId }
             };
-            var setup = new DeviceSetup(DeviceRoles.CardTerminal, new DeviceProfile { Id = SquareTerminal.Id, Name = "Square" }, values);
+            var setup = new DeviceSetup(DeviceRoles.CardTerminal, new DeviceProfile { Id = SquareTerminal.Id, Name = "Square", Driver = SquareTerminal.Id }, values);
             return new SquareTerminal(setup, _square) { PollInterval = TimeSpan.FromMilliseconds(5) };
         }
 
@@ -110,6 +113,54 @@ namespace GarraRia.Core.Tests
 
             var ex = await Assert.ThrowsAsync<CardTerminalException>(() => terminal.TestAsync("EUR", CancellationToken.None));
             Assert.Contains("uses USD", ex.Message);
+        }
+
+        /// <summary>As PaymentView.ChargeOnTerminal fills the line, and PaymentViewModel records the charge before the bill commits.</summary>
+        private async Task<(Order Order, PaymentLine Line, CardCharge Charge)> ChargeBill(TestStore s)
+        {
+            var order = OrderTests.Send(s, null, ("101", 2));
+            var line = new PaymentLine { Method = "CREDIT_CARD", Amount = s.Services.Orders.Preview(order, 0, 0).Total };
+            _square.PresentCard("VISA", "1111");
+            var terminal = Terminal();
+            var result = await terminal.ChargeAsync(new CardChargeRequest { Amount = line.Amount, Currency = s.Services.Settings.Merchant.CurrencyCode, IdempotencyKey = Guid.NewGuid().ToString() }, null, CancellationToken.None);
+            line.TransactionId = result.PaymentId;
+            line.Provider = terminal.Setup.Profile.Driver;
+            line.CardBrand = result.CardBrand;
+            line.CardLastFour = result.Last4;
+            return (order, line, s.Services.Orders.RecordCardCharge(order.Id, line, s.Owner));
+        }
+
+        [Fact]
+        public async Task CardChargeOfAnUnpaidBill_StaysPendingUntilThePaySettlesIt()
+        {
+            using var s = new TestStore();
+            var (order, line, charge) = await ChargeBill(s);
+
+            var pending = Assert.Single(s.Services.Orders.PendingCardCharges());
+            Assert.Equal((charge.Id, order.OrderNumber, 11m, "USD", "VISA", "1111", "Owner"),
+                (pending.Id, pending.OrderNumber, pending.Amount, pending.Currency, pending.CardBrand, pending.CardLastFour, pending.OperatorName));
+            Assert.Equal("Error.CardChargePending", Assert.Throws<BusinessException>(() => s.Services.Orders.Cancel(order.Id, "left", s.Owner)).Message);
+
+            s.Services.Orders.Pay(order.Id, new PayRequest { Lines = { line } }, s.Owner);
+            Assert.Empty(s.Services.Orders.PendingCardCharges());
+        }
+
+        [Fact]
+        public async Task PendingChargeGivenBack_IsResolvedOnceAndNoLongerHoldsTheOrder()
+        {
+            using var s = new TestStore();
+            var (order, _, charge) = await ChargeBill(s);
+
+            // As CardChargeRefunds.GiveBackAsync gives back what MainWindow finds pending.
+            var refund = await Terminal().RefundAsync(new CardRefundRequest { PaymentId = charge.TransactionId, Amount = charge.Amount, Currency = charge.Currency, IdempotencyKey = "void-" + charge.TransactionId, Reason = "Bill not settled" }, CancellationToken.None);
+            Assert.True(refund.Success);
+            Assert.Throws<ArgumentOutOfRangeException>(() => s.Services.Orders.ResolveCardCharge(charge.Id, "SETTLED"));
+            s.Services.Orders.ResolveCardCharge(charge.Id, "REFUNDED", refund.RefundId);
+            s.Services.Orders.ResolveCardCharge(charge.Id, "MANUAL", "again");
+
+            Assert.Empty(s.Services.Orders.PendingCardCharges());
+            Assert.Equal(("REFUNDED", refund.RefundId), s.Db.Run(cn => cn.QuerySingle<(string, string)>("SELECT status, note FROM card_charges WHERE id = @id", new { id = charge.Id })));
+            s.Services.Orders.Cancel(order.Id, "left", s.Owner);
         }
 
         /// <summary>Records synchronously (System.Progress posts to the pool).</summary>
