@@ -25,11 +25,11 @@ namespace GarraRia.Infrastructure
                     @"microsoft shared\ink\TabTip.exe");
                 if (File.Exists(tabTip))
                 {
-                    Process.Start(tabTip);
+                    Process.Start(new ProcessStartInfo(tabTip) { UseShellExecute = true });
                 }
                 else
                 {
-                    Process.Start(OskPath());
+                    Process.Start(new ProcessStartInfo(OskPath()) { UseShellExecute = true });
                 }
             }
             catch (Exception ex)
@@ -37,7 +37,7 @@ namespace GarraRia.Infrastructure
                 Log.Error("Touch keyboard", ex);
                 try
                 {
-                    Process.Start(OskPath());
+                    Process.Start(new ProcessStartInfo(OskPath()) { UseShellExecute = true });
                 }
                 catch (Exception ex2)
                 {
