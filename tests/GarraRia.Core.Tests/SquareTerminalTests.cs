@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
@@ -22,7 +24,7 @@ namespace GarraRia.Core.Tests
             _location = _square.AddLocation("Main Street", "USD");
         }
 
-        private SquareTerminal Terminal(string token = "sandbox-token", string deviceId = "device:TEST")
+        private SquareTerminal Terminal(string token = "sandbox-token", string deviceId = "device:TEST", HttpMessageHandler handler = null)
         {
             var values = new Dictionary<string, string>
             {
@@ -30,7 +32,7 @@ namespace GarraRia.Core.Tests
                 { SquareTerminal.OptLocationId, _location }, { SquareTerminal.OptDeviceId, deviceId }
             };
             var setup = new DeviceSetup(DeviceRoles.CardTerminal, new DeviceProfile { Id = SquareTerminal.Id, Name = "Square", Driver = SquareTerminal.Id }, values);
-            return new SquareTerminal(setup, _square) { PollInterval = TimeSpan.FromMilliseconds(5) };
+            return new SquareTerminal(setup, handler ?? _square) { PollInterval = TimeSpan.FromMilliseconds(5) };
         }
 
         private static CardChargeRequest Charge(decimal amount)
@@ -84,6 +86,16 @@ namespace GarraRia.Core.Tests
 
             Assert.Equal(CardTerminalStatus.Failed, result.Status);
             Assert.Equal("This request could not be authorized.", result.Message);
+        }
+
+        [Fact]
+        public async Task UnreachableSquareFails_SoTheRetryMayTakeAFreshKey()
+        {
+            // Nothing reached Square, so nothing can have been charged: Failed, not Unknown.
+            var refused = new SocketsHttpHandler { ConnectCallback = (c, t) => throw new SocketException((int)SocketError.ConnectionRefused) };
+            var result = await Terminal(handler: refused).ChargeAsync(Charge(5m), null, CancellationToken.None);
+
+            Assert.Equal(CardTerminalStatus.Failed, result.Status);
         }
 
         [Fact]

@@ -404,18 +404,13 @@ namespace GarraRia.Core.Payments
                 return !(terminal.HttpStatus >= 400 && terminal.HttpStatus < 500);
             if (ex is HttpRequestException)
             {
-                WebException web = ex.InnerException as WebException;
-                if (web != null)
+                switch (((HttpRequestException)ex).HttpRequestError)
                 {
-                    switch (web.Status)
-                    {
-                        case WebExceptionStatus.NameResolutionFailure:
-                        case WebExceptionStatus.ConnectFailure:
-                        case WebExceptionStatus.TrustFailure:
-                        case WebExceptionStatus.SecureChannelFailure:
-                        case WebExceptionStatus.ProxyNameResolutionFailure:
-                            return false;
-                    }
+                    case HttpRequestError.NameResolutionError:
+                    case HttpRequestError.ConnectionError:
+                    case HttpRequestError.SecureConnectionError:
+                    case HttpRequestError.ProxyTunnelError:
+                        return false;
                 }
             }
             return true;

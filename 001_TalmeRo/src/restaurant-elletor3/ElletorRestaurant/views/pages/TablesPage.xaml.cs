@@ -49,7 +49,7 @@ namespace GarraRia.Views.Pages
         {
             foreach (var c in _all) c.RefreshTime();
             var d = _all.FirstOrDefault(t => t.Id == _selectedId);
-            if (d != null && DetailPanel.Visibility == Visibility.Visible) DetailBadgeText.Text = d.StatusText;
+            if (d != null && DetailPanel.Visibility == Visibility.Visible) DetailBadgeText.Text = d.TimeText.Length > 0 ? d.StatusText + " · " + d.TimeText : d.StatusText;
         }
 
         private void Load()

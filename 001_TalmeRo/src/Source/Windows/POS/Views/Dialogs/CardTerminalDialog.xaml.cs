@@ -103,7 +103,8 @@ namespace GarraRia.Views.Dialogs
 
 				default:
 					// Declined or not configured: nothing was charged, so a fresh key retries cleanly.
-					_attempt.Renew();
+					// An earlier unknown try keeps its key: it may still have charged under it.
+					if (!_attempt.Unknown) _attempt.Renew();
 					SetState(Loc.T("CardTerminal.FailedTitle"), result.Message, waiting: false);
 					// A manual record is how the till gets through a real outage.
 					ManualButton.Visibility = Visibility.Visible;
