@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using GarraRia.Core.Devices;
 using GarraRia.Core.Models;
 
 namespace GarraRia.Core.Printing
@@ -16,8 +17,6 @@ namespace GarraRia.Core.Printing
     public static class RawPrinter
     {
         private const int DefaultPort = 9100;
-        private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(3);
-        private const int WriteTimeoutMs = 5000;
 
         public static void Send(Printer printer, byte[] data)
         {
@@ -31,27 +30,17 @@ namespace GarraRia.Core.Printing
                 SendSpooler(printer.UsbSystemName, data);
         }
 
+        // The same connection as a device's TCP link (3 s to connect), written once and closed.
         private static void SendTcp(string host, int port, byte[] data)
         {
-            using (var client = new TcpClient())
+            using (var link = new TcpLink(host, port))
             {
-                try
-                {
-                    var attempt = client.BeginConnect(host, port, null, null);
-                    if (!attempt.AsyncWaitHandle.WaitOne(ConnectTimeout))
-                        throw new IOException(string.Format("{0}:{1} is not reachable.", host, port));
-                    client.EndConnect(attempt);
-                }
+                try { link.Open(); }
                 catch (SocketException e)
                 {
                     throw new IOException(string.Format("{0}:{1} is not reachable: {2}", host, port, e.Message), e);
                 }
-                client.SendTimeout = WriteTimeoutMs;
-                using (var stream = client.GetStream())
-                {
-                    stream.Write(data, 0, data.Length);
-                    client.Client.Shutdown(SocketShutdown.Send);   // all sent before the close
-                }
+                link.Write(data);
             }
         }
 
