@@ -82,6 +82,13 @@ namespace GarraRia.CustomControl
             }
         }
 
+        // A POS window dragged onto the customer screen is put back (CustomerDisplay.KeepClear).
+        protected override void OnLocationChanged(EventArgs e)
+        {
+            base.OnLocationChanged(e);
+            GarraRia.Devices.CustomerDisplay.KeepClear(this);
+        }
+
         private static void OnIsFullScreenChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var window = (AppWindow)d;

@@ -81,7 +81,7 @@ namespace GarraRia.Views.Dialogs
             {
                 Style = (Style)FindResource("Btn.Outline"),
                 Width = 112, Height = 84, Margin = new Thickness(0, 0, 10, 10), Padding = new Thickness(4),
-                Content = panel, Tag = table
+                Content = panel, DataContext = table
             };
             ControlHelper.SetCornerRadius(btn, new CornerRadius(14));
 
@@ -113,7 +113,7 @@ namespace GarraRia.Views.Dialogs
 
         private void OnTable(object sender, RoutedEventArgs e)
         {
-            var table = (DiningTable)((FrameworkElement)sender).Tag;
+            var table = (DiningTable)((FrameworkElement)sender).DataContext;
             if (table.Status == "RESERVED")
             {
                 Toast.Warning(Loc.T("Tables.ReservedHint"));
