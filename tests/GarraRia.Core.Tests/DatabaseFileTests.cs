@@ -51,5 +51,17 @@ namespace GarraRia.Core.Tests
             Assert.Equal(("Café crème 北京", 12.35m, soldAt, true, (string)null), (rows[0].Name, rows[0].Price, rows[0].SoldAt, rows[0].Paid, rows[0].Note));
             Assert.Equal(("Tea", 0.1m, soldAt, false, ""), (rows[1].Name, rows[1].Price, rows[1].SoldAt, rows[1].Paid, rows[1].Note));
         }
+
+        [Fact]
+        public void Query_AnExpressionColumnGivesEachRowItsOwnValue()
+        {
+            using var db = Database.ForSqliteFile(Path.Combine(_folder, "till.db"));
+
+            var names = db.Run(cn => cn.Query<string>("SELECT upper(column1) FROM (VALUES (NULL), ('tea'))").ToList());
+            long big = db.Run(cn => cn.ExecuteScalar<long>("SELECT 9007199254740993"));
+
+            Assert.Equal(new[] { null, "TEA" }, names);
+            Assert.Equal(9007199254740993L, big);
+        }
     }
 }

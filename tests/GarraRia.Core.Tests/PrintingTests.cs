@@ -81,6 +81,26 @@ namespace GarraRia.Core.Tests
         }
 
         [Fact]
+        public void Kitchen_AManualPrintGivesAManualOnlyStationTheRoundsPrintedAutomaticallyElsewhere()
+        {
+            using var s = new TestStore();
+            using var kitchen = new Listener();
+            using var bar = new Listener();
+            SavePrinter(s, PrinterLocation.Kitchen, kitchen.Port, auto: true);
+            var barPrinter = SavePrinter(s, PrinterLocation.Bar, bar.Port);
+            var order = Send(s, Table(s, "3").Id, ("201", 1));
+
+            var auto = s.Services.Printing.PrintKitchen(order.Id, true);
+            kitchen.Receive();
+            var manual = s.Services.Printing.PrintKitchen(order.Id, false);
+            string ticket = Text(bar.Receive(), barPrinter);
+
+            Assert.True(auto.Success && manual.Success, auto.Error + manual.Error);
+            Assert.Equal(new[] { 1 }, manual.Rounds);
+            Assert.Contains("1 x [201] Spaghetti", ticket);
+        }
+
+        [Fact]
         public void Receipt_OfAPaidCashOrderCarriesItsLinesPaymentAndTheDrawerKick()
         {
             using var s = new TestStore();
@@ -170,6 +190,17 @@ namespace GarraRia.Core.Tests
             Assert.True(viaTcp.Success && viaPrinter.Success);
             Assert.Equal(Kick, kicked);
             Assert.Equal(Kick, viaFront);
+        }
+
+        [Fact]
+        public void Drawer_ADrawerWiredToNothingComesOnline()
+        {
+            var catalog = new ProfileCatalog(null);
+            using var drawer = new GenericDrawer(DeviceFields.Setup(DeviceRoles.CashDrawer, catalog.Get(DeviceFactory.GenericDrawerId), null), null);
+
+            drawer.Start();
+
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => drawer.Status == DeviceStatus.Online, 5000), drawer.Status + " " + drawer.StatusText);
         }
 
         [Fact]

@@ -402,6 +402,13 @@ namespace GarraRia.Core.Services
                     "cancelled_by = @name, updated_at = @now WHERE id = @orderId",
                     new { notes = reasonText, name = by.Name, now = Clock.Now, orderId }, tx);
 
+                // Take back what the live lines added to the sales counts, as void and refund do.
+                cn.Execute(
+                    "UPDATE items SET total_sold = MAX(0, total_sold - (SELECT COALESCE(SUM(oi.quantity), 0) " +
+                    "FROM order_items oi WHERE oi.order_id = @orderId AND oi.item_id = items.id AND oi.preparation_status <> 'CANCELLED')) " +
+                    "WHERE id IN (SELECT item_id FROM order_items WHERE order_id = @orderId AND item_id IS NOT NULL)",
+                    new { orderId }, tx);
+
                 FreeTable(cn, tx, o, "CLOSE", by);
             });
         }

@@ -138,7 +138,8 @@ namespace GarraRia.Core.Services
                 if (printed.Count == 0 && result.Errors.Count == 0) { result.NothingToPrint = true; return result; }
                 result.Success = result.Errors.Count == 0;
                 result.Rounds = printed.ToList();
-                if (result.Success && forceRounds == null && printed.Count > 0) _orders.MarkKitchenPrinted(orderId, printed.Max);
+                // The order-wide mark stands for every station, so a pass that left the manual-only ones out does not move it.
+                if (result.Success && forceRounds == null && printed.Count > 0 && (!auto || Printers().All(p => !p.IsActive || !PrinterLocation.IsKitchen(p.Location) || p.IsAutoPrint))) _orders.MarkKitchenPrinted(orderId, printed.Max);
                 return result;
             }
         }
@@ -159,7 +160,7 @@ namespace GarraRia.Core.Services
             }
             // Without a drawer device the kick rides with the receipt.
             var printer = ReceiptPrinter();
-            if (printer == null) { result.NothingToPrint = true; return Fail(result, "NoPrinter"); }
+            if (printer == null) return Fail(result, "NoPrinter");
             try
             {
                 RawPrinter.Send(printer, Tickets.Receipt(order, _settings.Merchant, store, _settings.CurrencySymbol, printer, Labels, store.PaperChars, open && drawer == null));

@@ -64,11 +64,11 @@ namespace GarraRia.Core.Devices {
             while (!_stop) {
                 if (!_open) {
                     try {
-                        SetStatus(DeviceStatus.Connecting, Link.Description);
-                        Link.Open();
+                        SetStatus(DeviceStatus.Connecting, Link?.Description);
+                        Link?.Open();
                         _open = true;
-                        SetStatus(DeviceStatus.Online, Link.Description);
-                        DeviceLog.Info("Device " + Setup.Role + " online: " + Name + " " + Link.Description);
+                        SetStatus(DeviceStatus.Online, Link?.Description);
+                        DeviceLog.Info("Device " + Setup.Role + " online: " + Name + " " + Link?.Description);
                         OnOpened();
                     } catch (Exception ex) { Fail(ex); continue; }
                 }
@@ -80,7 +80,7 @@ namespace GarraRia.Core.Devices {
                         nextIdle = DateTime.UtcNow.AddMilliseconds(IdleIntervalMs);
                         // A dropped port is not always noticed by the transport itself, so the link's
                         // IsOpen is checked here and the thread reconnects.
-                        if (!Link.IsOpen) { throw new IOException("Disconnected"); }
+                        if (Link != null && !Link.IsOpen) { throw new IOException("Disconnected"); }
                         OnIdle();
                     }
                 } catch (Exception ex) {

@@ -188,9 +188,11 @@ namespace GarraRia.Core.Data.Sqlite
         {
             if (_connection == null) throw new InvalidOperationException("Transaction already completed.");
             var cn = _connection;
+            // A COMMIT that fails (busy, a deferred constraint) leaves SQLite's transaction open, still this one's to roll back.
+            if (sql == "COMMIT") cn.Execute(sql);
             _connection = null;
             cn.CurrentTransaction = null;
-            cn.Execute(sql);
+            if (sql != "COMMIT") cn.Execute(sql);
         }
 
         protected override void Dispose(bool disposing)

@@ -32,6 +32,7 @@ namespace GarraRia.Core.Data.Sqlite
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)] internal static extern int sqlite3_busy_timeout(IntPtr db, int ms);
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)] internal static extern void sqlite3_interrupt(IntPtr db);
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)] internal static extern int sqlite3_changes(IntPtr db);
+        [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)] internal static extern int sqlite3_total_changes(IntPtr db);
 
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)] internal static extern int sqlite3_prepare_v2(IntPtr db, IntPtr sql, int nByte, out IntPtr stmt, out IntPtr tail);
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)] internal static extern int sqlite3_step(IntPtr stmt);

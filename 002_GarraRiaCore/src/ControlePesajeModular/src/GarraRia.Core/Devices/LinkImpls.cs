@@ -37,7 +37,8 @@ namespace GarraRia.Core.Devices
                 client.Close();
                 throw new IOException(string.Format("{0}:{1} is not reachable.", _host, _port));
             }
-            client.EndConnect(attempt);
+            try { client.EndConnect(attempt); }
+            catch (Exception) { client.Close(); throw; }
             client.SendTimeout = 3000;
             _client = client;
             _stream = client.GetStream();

@@ -117,9 +117,11 @@ namespace GarraRia.Core.Data.Sqlite
                 try
                 {
                     Bind(stmt);
+                    int before = SqliteNative.sqlite3_total_changes(Connection.Handle);
                     int rc; do { rc = SqliteNative.sqlite3_step(stmt); } while (rc == SqliteNative.ROW);
                     SqliteException.Check(Connection.Handle, rc);
-                    rows += SqliteNative.sqlite3_changes(Connection.Handle);
+                    // sqlite3_changes still holds the last INSERT/UPDATE/DELETE's count after a query or schema statement.
+                    if (SqliteNative.sqlite3_total_changes(Connection.Handle) != before) rows += SqliteNative.sqlite3_changes(Connection.Handle);
                 }
                 finally { SqliteNative.sqlite3_finalize(stmt); }
             }

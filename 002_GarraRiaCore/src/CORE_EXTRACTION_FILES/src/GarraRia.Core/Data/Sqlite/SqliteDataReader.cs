@@ -103,6 +103,8 @@ namespace GarraRia.Core.Data.Sqlite
                 {
                     case SqliteNative.TEXT: return typeof(string);
                     case SqliteNative.BLOB: return typeof(byte[]);
+                    case SqliteNative.INTEGER: return typeof(long);
+                    case SqliteNative.NULL: return typeof(object);  // no value to type it by: each row gives its own
                     default: return typeof(double);
                 }
             }
@@ -135,6 +137,7 @@ namespace GarraRia.Core.Data.Sqlite
             object native = type == SqliteNative.INTEGER ? (object)SqliteNative.sqlite3_column_int64(_stmt, ordinal)
                           : type == SqliteNative.FLOAT ? (object)SqliteNative.sqlite3_column_double(_stmt, ordinal)
                           : ReadText(ordinal);
+            if (t == typeof(object)) return type == SqliteNative.BLOB ? ReadBlob(ordinal) : native;
             if (t == typeof(bool))
             {
                 string s = native as string;
