@@ -438,6 +438,7 @@ namespace GarraRia.CustomControl
 
         private static void OnFormatChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
+            d.CoerceValue(ValueProperty);
             ((NumericUpDown)d).UpdateText();
         }
     }

@@ -167,6 +167,7 @@ namespace GarraRia.CustomControl
         {
             int pageCount = PageCount;
             int current = CurrentPage;
+            if (PageIndex != current) SetCurrentValue(PageIndexProperty, current);
 
             SetValue(SummaryPropertyKey, Loc.F("Pager.Total", TotalCount.ToString("N0", Loc.Culture)));
             SetValue(CanPreviousPropertyKey, current > 1);

@@ -61,7 +61,7 @@ namespace GarraRia.ViewModels
             get { return _method; }
             set
             {
-                if (value == null || !SetProperty(ref _method, value)) return;
+                if (value == null || !CanEdit || !SetProperty(ref _method, value)) return;
                 if (_method == "CASH") ActiveInput = InputTender;
                 Refresh();
             }
@@ -119,34 +119,34 @@ namespace GarraRia.ViewModels
         public bool DiscountIsPercent
         {
             get { return _discountIsPercent; }
-            set { if (SetProperty(ref _discountIsPercent, value)) Recalculate(); }
+            set { if (CanEdit && SetProperty(ref _discountIsPercent, value)) Recalculate(); }
         }
 
         private string _discountText = "";
         public string DiscountText
         {
             get { return _discountText; }
-            set { if (SetProperty(ref _discountText, value)) Recalculate(); }
+            set { if (CanEdit && SetProperty(ref _discountText, value)) Recalculate(); }
         }
 
         public decimal TipPercent
         {
             get { return _tipPercent; }
-            set { if (SetProperty(ref _tipPercent, value)) Recalculate(); }
+            set { if (CanEdit && SetProperty(ref _tipPercent, value)) Recalculate(); }
         }
 
         private string _customTipText = "";
         public string CustomTipText
         {
             get { return _customTipText; }
-            set { if (SetProperty(ref _customTipText, value)) Recalculate(); }
+            set { if (CanEdit && SetProperty(ref _customTipText, value)) Recalculate(); }
         }
 
         private string _redeemText = "";
         public string RedeemText
         {
             get { return _redeemText; }
-            set { if (SetProperty(ref _redeemText, value)) Recalculate(); }
+            set { if (CanEdit && SetProperty(ref _redeemText, value)) Recalculate(); }
         }
 
         private string _tenderedText = "";
@@ -305,6 +305,7 @@ namespace GarraRia.ViewModels
 
         public void UseMaxPoints()
         {
+            if (!CanEdit) return;
             _redeemText = MaxRedeemable.ToString();
             Recalculate();
         }

@@ -71,6 +71,7 @@ public partial class OrderPage
             tiles.Add(CategoryTile.Uncategorized(n));
         CategoryList.ItemsSource = tiles;
         CategoryList.SelectedItem = tiles.FirstOrDefault(t => t.Filter == _categoryId) ?? tiles[0];
+        _categoryId = ((CategoryTile)CategoryList.SelectedItem).Filter;
         _loading = false;
         ShowItems();
     }

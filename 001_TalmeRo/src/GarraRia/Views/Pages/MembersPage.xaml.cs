@@ -34,7 +34,7 @@ namespace GarraRia.Views.Pages
         {
             _searchDelay.Stop();
             var service = AppHost.Services.Members;
-            _rows = service.Search(SearchBox.Text, InactiveBox.IsChecked == true, 500)
+            _rows = service.Search(SearchBox.Text, InactiveBox.IsChecked == true, _level < 0 ? 500 : int.MaxValue)
                 .Select(m => new MemberRow(m)).Where(r => _level < 0 || r.Level == _level).ToList();
             Grid.ItemsSource = _rows;
             EmptyBox.Visibility = _rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;

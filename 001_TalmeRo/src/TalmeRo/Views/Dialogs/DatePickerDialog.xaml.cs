@@ -206,11 +206,13 @@ namespace GarraRia.Views.Dialogs
                 Paint(cell, y == shown, y == DateTime.Today.Year);
                 cell.Click += (s, e) =>
                 {
-                    int day = Math.Min((_selected ?? _month).Day, DateTime.DaysInMonth(y, _month.Month));
-                    _month = new DateTime(y, _month.Month, 1);
+                    // The year view shows the selected date's month, so that is the month kept.
+                    int month = (_selected ?? _month).Month;
+                    int day = Math.Min((_selected ?? _month).Day, DateTime.DaysInMonth(y, month));
+                    _month = new DateTime(y, month, 1);
                     if (_selected != null)
                     {
-                        _selected = Clamp(new DateTime(y, _month.Month, day));
+                        _selected = Clamp(new DateTime(y, month, day));
                     }
                     _years = false;
                     Refresh();

@@ -88,7 +88,8 @@ namespace GarraRia.Views.Dialogs
 					return;
 
 				case CardTerminalStatus.Canceled:
-					_attempt.Renew();
+					// An earlier unknown try keeps its key: it may still have charged under it.
+					if (!_attempt.Unknown) _attempt.Renew();
 					SetState(Loc.T("CardTerminal.Canceled"), result.Message, waiting: false);
 					break;
 
