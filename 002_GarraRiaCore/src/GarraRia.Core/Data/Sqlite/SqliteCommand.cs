@@ -94,7 +94,7 @@ namespace GarraRia.Core.Data.Sqlite
             if (v is bool b) return SqliteNative.sqlite3_bind_int64(stmt, i, b ? 1 : 0);
             if (v is DateTime dt)
             {
-                string ds = dt.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+                string ds = dt.ToString(SqliteConnection.DateTimeFormat, CultureInfo.InvariantCulture);
                 return SqliteNative.sqlite3_bind_text16(stmt, i, ds, ds.Length * 2, SqliteNative.Transient);
             }
             if (v is byte[] bytes) return SqliteNative.sqlite3_bind_blob(stmt, i, bytes, bytes.Length, SqliteNative.Transient);
