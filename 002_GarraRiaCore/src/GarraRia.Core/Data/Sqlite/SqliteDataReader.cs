@@ -134,7 +134,7 @@ namespace GarraRia.Core.Data.Sqlite
                     ? DateTime.ParseExact(ReadText(ordinal), DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None)
                     : new DateTime(1970, 1, 1).AddSeconds(SqliteNative.sqlite3_column_double(_stmt, ordinal));
 
-            object native = type == SqliteNative.INTEGER ? (object)SqliteNative.sqlite3_column_int64(_stmt, ordinal)
+            object native = type == SqliteNative.INTEGER ? SqliteNative.sqlite3_column_int64(_stmt, ordinal)
                           : type == SqliteNative.FLOAT ? (object)SqliteNative.sqlite3_column_double(_stmt, ordinal)
                           : ReadText(ordinal);
             if (t == typeof(object)) return type == SqliteNative.BLOB ? ReadBlob(ordinal) : native;
