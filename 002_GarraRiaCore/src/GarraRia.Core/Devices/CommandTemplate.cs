@@ -9,24 +9,24 @@ namespace GarraRia.Core.Devices
     /// </summary>
     public static class CommandTemplate
     {
-        static readonly Encoding Ascii = Encoding.GetEncoding(28591);
+        static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
         public static byte[] Build(string template,
             IDictionary<string, object> variables = null, Encoding textEncoding = null)
         {
-            var o = new System.IO.MemoryStream();
+            var output = new System.IO.MemoryStream();
             foreach (var t in Tokenize(template))
             {
                 byte[] bytes;
                 switch (t.Kind)
                 {
-                    case TokenKind.Text: bytes = Ascii.GetBytes(t.Value); break;
+                    case TokenKind.Text: bytes = Latin1.GetBytes(t.Value); break;
                     case TokenKind.Variable: bytes = Variable(t.Value, variables, textEncoding); break;
                     default: bytes = Hex(t.Value); break;
                 }
-                o.Write(bytes, 0, bytes.Length);
+                output.Write(bytes, 0, bytes.Length);
             }
-            return o.ToArray();
+            return output.ToArray();
         }
 
         /// <summary>Null when the template parses; the reason otherwise (for inline validation).</summary>
@@ -74,7 +74,7 @@ namespace GarraRia.Core.Devices
         {
             if (variables == null || !variables.TryGetValue(name, out var v) || v == null)
                 throw new FormatException("Unknown variable {" + name + "}");
-            if (v is string s) return (textEncoding ?? Ascii).GetBytes(s);
+            if (v is string s) return (textEncoding ?? Latin1).GetBytes(s);
             if (v is byte[] raw) return raw;
             var b = Convert.ToInt32(v, System.Globalization.CultureInfo.InvariantCulture);
             if (b < 0 || b > 255) throw new FormatException("{" + name + "} = " + b + " does not fit in one byte");
