@@ -27,7 +27,7 @@ namespace GarraRia.Core.Devices {
             Catalog = catalog;
             SendToReceiptPrinter = sendToReceiptPrinter;
             Register(new DriverInfo { Id = GenericDrawerId, Role = DeviceRoles.CashDrawer, Create = s => new GenericDrawer(s, CreateLink(s)) });
-            Register(new DriverInfo { Id = "card.square", Role = DeviceRoles.CardTerminal, Create = s => new GarraRia.Core.Payments.SquareTerminal(s, null) });
+            Register(new DriverInfo { Id = GarraRia.Core.Payments.SquareTerminal.Id, Role = DeviceRoles.CardTerminal, Create = s => new GarraRia.Core.Payments.SquareTerminal(s, null) });
         }
 
         public ProfileCatalog Catalog { get; }
@@ -133,7 +133,7 @@ namespace GarraRia.Core.Devices {
                 case AutoPrint: return F(AutoPrint, "bool", "true");
                 case Copies: { SettingField f = F(Copies, "number", "1"); f.Min = 1; f.Max = 5; return f; }
                 case OpenDrawerOnCash: { SettingField f = F(OpenDrawerOnCash, "bool", "true"); f.HintKey = "DeviceField.openDrawerOnCash.Hint"; return f; }
-                case PaymentMethod: { SettingField f = F(PaymentMethod, "text", "CREDIT_CARD"); f.Required = true; f.Lookup = LookupPaymentMethods; f.HintKey = "DeviceField.paymentMethod.Hint"; return f; }
+                case PaymentMethod: { SettingField f = F(PaymentMethod, "text", GarraRia.Core.Models.PaymentMethod.Card); f.Required = true; f.Lookup = LookupPaymentMethods; f.HintKey = "DeviceField.paymentMethod.Hint"; return f; }
                 case Monitor: { SettingField f = F(Monitor, "number", "0"); f.Min = 0; f.Max = 9; f.HintKey = "DeviceField.monitor.Hint"; return f; }
                 case ImageFolder: { SettingField f = F(ImageFolder, "text"); f.HintKey = "DeviceField.imageFolder.Hint"; return f; }
                 case SlideSeconds: { SettingField f = F(SlideSeconds, "number", "8"); f.Min = 3; f.Max = 120; return f; }

@@ -186,7 +186,7 @@ namespace GarraRia.Core.Devices
                 string bad = CommandTemplate.Validate(t);
                 if (bad != null) return bad + " (" + t + ")";
             }
-            if (p.Driver == "drawer.generic" && p.Command("open") == null) return "\"commands.open\" is required";
+            if (p.Driver == DeviceFactory.GenericDrawerId && p.Command("open") == null) return "\"commands.open\" is required";
             return null;
         }
 

@@ -38,7 +38,7 @@ namespace GarraRia.Core.Models
         public DateTime? PaidAt { get; set; }
 
         public string PaymentStatus { get; set; } = "PENDING";
-        public string Status { get; set; } = "PENDING";
+        public string Status { get; set; } = OrderStatus.Pending;
 
         /// <summary>Highest submission round already printed to the kitchen.</summary>
         public int LastPrintedRound { get; set; }

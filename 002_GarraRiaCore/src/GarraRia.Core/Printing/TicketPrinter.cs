@@ -20,10 +20,10 @@ namespace GarraRia.Core.Printing
         {
             switch (method)
             {
-                case "CASH":        return Cash;
-                case "CREDIT_CARD": return Card;
-                case "QR_PAY":      return Qr;
-                case "SPLIT_BILL":  return SplitBill;
+                case PaymentMethod.Cash:        return Cash;
+                case PaymentMethod.Card: return Card;
+                case PaymentMethod.Qr:      return Qr;
+                case PaymentMethod.Split:  return SplitBill;
             }
             if (PaymentMethod.IsForeign(method)) return Cash + " (" + PaymentMethod.ForeignCode(method) + ")";
             return Other;

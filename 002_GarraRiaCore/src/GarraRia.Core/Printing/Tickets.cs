@@ -101,7 +101,7 @@ namespace GarraRia.Core.Printing
             if (order.Paid && order.Payments.Count > 0)
             {
                 w.Line("");
-                if (order.PaymentMethod == "SPLIT_BILL")
+                if (order.PaymentMethod == PaymentMethod.Split)
                 {
                     w.AlignTo(Align.Center).Bold(true)
                      .Line($"{t.SplitBill} - {order.Payments.Count}")
