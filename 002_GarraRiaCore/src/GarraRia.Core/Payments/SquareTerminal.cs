@@ -118,9 +118,8 @@ namespace GarraRia.Core.Payments
                 };
                 if (cancel.IsCancellationRequested)
                     return new CardChargeResult { Status = CardTerminalStatus.Canceled };
-                CheckoutResponse created = await SendAsync<CreateCheckoutRequest, CheckoutResponse>(HttpMethod.Post,
-                    "v2/terminals/checkouts", body, CancellationToken.None).ConfigureAwait(false);
-                checkout = created.Checkout;
+                checkout = (await SendAsync<CreateCheckoutRequest, CheckoutResponse>(HttpMethod.Post,
+                    "v2/terminals/checkouts", body, CancellationToken.None).ConfigureAwait(false)).Checkout;
             }
             catch (Exception ex)
             {
@@ -282,9 +281,8 @@ namespace GarraRia.Core.Payments
             if (_locationId == null)
                 throw new CardTerminalException("Location is not selected", null);
 
-            LocationResponse response = await SendAsync<object, LocationResponse>(HttpMethod.Get,
-                "v2/locations/" + Uri.EscapeDataString(_locationId), null, cancel).ConfigureAwait(false);
-            LocationDto location = response.Location;
+            LocationDto location = (await SendAsync<object, LocationResponse>(HttpMethod.Get,
+                "v2/locations/" + Uri.EscapeDataString(_locationId), null, cancel).ConfigureAwait(false)).Location;
             if (location == null)
                 throw new CardTerminalException("Location not found", null);
             if (location.Status != null && location.Status != "ACTIVE")
@@ -402,9 +400,9 @@ namespace GarraRia.Core.Payments
             CardTerminalException terminal = ex as CardTerminalException;
             if (terminal != null)
                 return !(terminal.HttpStatus >= 400 && terminal.HttpStatus < 500);
-            if (ex is HttpRequestException)
+            if (ex is HttpRequestException http)
             {
-                switch (((HttpRequestException)ex).HttpRequestError)
+                switch (http.HttpRequestError)
                 {
                     case HttpRequestError.NameResolutionError:
                     case HttpRequestError.ConnectionError:
