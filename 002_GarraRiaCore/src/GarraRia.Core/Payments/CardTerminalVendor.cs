@@ -88,9 +88,9 @@ namespace GarraRia.Core.Payments
         /// </summary>
         public static string Format(string providerId, CardChargeResult result)
         {
-            var what = result.CardText;
+            var cardText = result.CardText;
             var tag = "[" + providerId + ":" + result.PaymentId + "]";
-            return string.IsNullOrEmpty(what) ? tag : what + " " + tag;
+            return string.IsNullOrEmpty(cardText) ? tag : cardText + " " + tag;
         }
 
         public static bool TryParse(string reference, out string providerId, out string paymentId)
