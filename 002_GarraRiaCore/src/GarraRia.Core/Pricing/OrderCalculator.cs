@@ -33,7 +33,7 @@ namespace GarraRia.Core.Pricing
                 Tip = Dec.S(tip),
                 Taxes = list.Select(t => new TaxIn { Value = Dec.S(t.Value), IsPercentage = t.IsPercentage }).ToList(),
             })));
-            var tail = new OrderAmounts
+            var amounts = new OrderAmounts
             {
                 Subtotal = Dec.D(o.Subtotal), Discount = Dec.D(o.Discount), NetSubtotal = Dec.D(o.NetSubtotal),
                 Tax = Dec.D(o.Tax), Tip = Dec.D(o.Tip), Total = Dec.D(o.Total),
@@ -41,11 +41,11 @@ namespace GarraRia.Core.Pricing
             foreach (var tl in o.TaxLines)
             {
                 var t = list[tl.Index];
-                tail.TaxLines.Add(new TaxLine { Name = t.Name, Amount = Dec.D(tl.Amount),
+                amounts.TaxLines.Add(new TaxLine { Name = t.Name, Amount = Dec.D(tl.Amount),
                                                 Rate = t.IsPercentage ? (decimal?)t.Value : null,
                                                 Type = t.IsPercentage ? "PERCENTAGE" : "FIXED" });
             }
-            return tail;
+            return amounts;
         }
 
         /// <summary>
