@@ -210,7 +210,7 @@ namespace GarraRia.Core.Services
                         new { groupIds }, tx))
                         if (groups.TryGetValue(opt.GroupId, out var g)) g.Options.Add(opt);
 
-                int printed = 0;
+                int added = 0;
                 foreach (var wantedLine in wanted)
                 {
                     if (!items.TryGetValue(wantedLine.ItemId, out var item)) throw new BusinessException("Error.ItemNotFound");
@@ -244,10 +244,10 @@ namespace GarraRia.Core.Services
 
                     cn.Execute("UPDATE items SET total_sold = total_sold + @q, updated_at = @now WHERE id = @id",
                         new { q = wantedLine.Quantity, now, id = item.Id }, tx);
-                    printed++;
+                    added++;
                 }
 
-                if (printed == 0) throw new BusinessException("Error.OrderEmpty");
+                if (added == 0) throw new BusinessException("Error.OrderEmpty");
 
                 Recompute(cn, tx, order.Id);
                 if (notes != null) cn.Execute("UPDATE orders SET kitchen_notes = @notes WHERE id = @id", new { notes, id = order.Id }, tx);
@@ -370,7 +370,7 @@ namespace GarraRia.Core.Services
         /// they are the three operations a waiter cannot do alone.</summary>
         internal static void RequireManager(User by)
         {
-            if (by == null || (int)by.Role < (int)UserRole.Manager) throw new BusinessException("Error.ManagerRequired");
+            if (by == null || by.Role < UserRole.Manager) throw new BusinessException("Error.ManagerRequired");
         }
 
         /// <summary>A card we have charged but not been able to take back shows on the client's
@@ -654,7 +654,7 @@ namespace GarraRia.Core.Services
                         ForeignAmount = foreign != null ? Money.Round(line.ForeignAmount.Value) : (decimal?)null,
                         ExchangeRate = foreign != null
                             ? foreign.Rate.ToString("0.######", CultureInfo.InvariantCulture)
-                            : (string)null,
+                            : null,
                         PaymentMethod = line.Method,
                         TransactionId = line.TransactionId.NullIfBlank(),
                         ProviderResponse = line.Provider.NullIfBlank(),
@@ -769,9 +769,9 @@ namespace GarraRia.Core.Services
                     // The points must be within the redeemable range and covered by the
                     // requested discount.
                     decimal redeemed = Loyalty.RedeemAmount(store, redeem);
-                    decimal shownNow = Money.Round(Math.Min(subtotal, request.Discount) - redeemed);
+                    decimal manualDiscount = Money.Round(Math.Min(subtotal, request.Discount) - redeemed);
                     if (redeem < store.MinRedeemPoints ||
-                        redeem > Loyalty.MaxRedeemable(store, member.Points, subtotal - Math.Max(0, shownNow)))
+                        redeem > Loyalty.MaxRedeemable(store, member.Points, subtotal - Math.Max(0, manualDiscount)))
                         throw new BusinessException("Error.RedeemOutOfRange");
                     if (request.Discount < redeemed)
                         throw new BusinessException("Error.RedeemMismatch");
@@ -789,15 +789,15 @@ namespace GarraRia.Core.Services
             if (Money.Round(amounts.Discount - redeemAmount) > 0)
             {
                 discountApprover = request.DiscountApprovedBy ?? by;
-                if (discountApprover == null || (int)discountApprover.Role < (int)UserRole.Manager)
+                if (discountApprover == null || discountApprover.Role < UserRole.Manager)
                     throw new BusinessException("Error.DiscountNeedsManager");
             }
 
             decimal total = Money.Round(request.Lines.Sum(l => l.Amount));
-            bool matches = amounts.Total == 0
+            bool mismatch = amounts.Total == 0
                 ? request.Lines.Any(l => l.Amount != 0)
                 : request.Lines.Any(l => l.Amount <= 0) || total != amounts.Total;
-            if (matches) throw new BusinessException("Error.PaymentMismatch");
+            if (mismatch) throw new BusinessException("Error.PaymentMismatch");
 
             foreach (var line in request.Lines.Where(l => l.Method == "CASH"))
                 if (line.Tendered != null && line.Tendered < line.Amount) throw new BusinessException("Error.TenderedLess");
