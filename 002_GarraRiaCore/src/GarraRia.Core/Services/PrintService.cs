@@ -110,7 +110,7 @@ namespace GarraRia.Core.Services
 
                 // Which station has already been given which rounds differs per station: the bar may lag
                 // behind the kitchen.
-                var station = forceRounds == null ? _orders.KitchenPrintedRounds(orderId) : new Dictionary<string, int>();
+                var lastRounds = forceRounds == null ? _orders.KitchenPrintedRounds(orderId) : new Dictionary<string, int>();
                 var columns = _settings.Store.PaperChars;
                 var printed = new SortedSet<int>();
                 foreach (var printer in printers)
@@ -122,7 +122,7 @@ namespace GarraRia.Core.Services
                     }
                     else
                     {
-                        var last = station.TryGetValue(printer.Id, out var s) ? Math.Max(s, order.LastPrintedRound) : order.LastPrintedRound;
+                        var last = lastRounds.TryGetValue(printer.Id, out var s) ? Math.Max(s, order.LastPrintedRound) : order.LastPrintedRound;
                         owed = rounds.Keys.Where(r => r > last).OrderBy(r => r).ToList();
                     }
                     if (owed.Count == 0) continue;
