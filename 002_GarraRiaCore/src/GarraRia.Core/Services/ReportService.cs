@@ -144,9 +144,9 @@ namespace GarraRia.Core.Services
                     "SELECT " + dayExpr + " AS day, COUNT(*) AS orders, " + Sqlite.SqliteConnection.SumMoney("total_amount") + " AS sales " +
                     "FROM orders WHERE paid = 1 AND payment_status <> 'REFUNDED' AND paid_at >= @weekStart AND paid_at < @tomorrow GROUP BY " + dayExpr,
                     new { weekStart = weekFrom, tomorrow }).ToDictionary(x => x.Day);
-                for (var dte = businessToday.AddDays(-6); dte <= businessToday; dte = dte.AddDays(1))
+                for (var day = businessToday.AddDays(-6); day <= businessToday; day = day.AddDays(1))
                 {
-                    var key = dte.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                    var key = day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                     d.Week.Add(byDay.TryGetValue(key, out var row) ? row : new DailySales { Day = key });
                 }
                 return d;
