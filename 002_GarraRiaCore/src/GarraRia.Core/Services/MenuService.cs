@@ -81,9 +81,9 @@ namespace GarraRia.Core.Services
                 var index = all.FindIndex(c => c.Id == id);
                 var target = index + direction;
                 if (index < 0 || target < 0 || target >= all.Count) return;
-                var item = all[index];
+                var moved = all[index];
                 all.RemoveAt(index);
-                all.Insert(target, item);
+                all.Insert(target, moved);
                 for (var i = 0; i < all.Count; i++)
                     cn.Execute("UPDATE categories SET sort_order = @order WHERE id = @id", new { order = i + 1, id = all[i].Id }, tx);
             });
