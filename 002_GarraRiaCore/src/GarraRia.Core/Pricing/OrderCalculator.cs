@@ -43,7 +43,7 @@ namespace GarraRia.Core.Pricing
                 var t = list[tl.Index];
                 amounts.TaxLines.Add(new TaxLine { Name = t.Name, Amount = Dec.D(tl.Amount),
                                                 Rate = t.IsPercentage ? (decimal?)t.Value : null,
-                                                Type = t.IsPercentage ? "PERCENTAGE" : "FIXED" });
+                                                Type = t.IsPercentage ? TaxItem.Percentage : TaxItem.Fixed });
             }
             return amounts;
         }

@@ -165,7 +165,7 @@ namespace GarraRia.Core.Services
             {
                 var m = Crud.Get<Member>(cn, memberId, tx) ?? throw new BusinessException("Error.MemberNotFound");
                 if (m.Points + delta < 0) throw new BusinessException("Error.PointsNegative", m.Points);
-                ApplyPoints(cn, tx, m, delta, "ADJUST", null, note.NullIfBlank(), by?.Name);
+                ApplyPoints(cn, tx, m, delta, MemberPointLog.Adjust, null, note.NullIfBlank(), by?.Name);
                 return 0;
             });
         }

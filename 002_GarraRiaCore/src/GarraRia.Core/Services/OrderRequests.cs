@@ -28,7 +28,7 @@ namespace GarraRia.Core.Services
     public class PaymentLine
     {
         /// <summary>CASH | CARD | OTHER.</summary>
-        public string Method { get; set; } = "CASH";
+        public string Method { get; set; } = PaymentMethod.Cash;
         public decimal Amount { get; set; }          // order currency applied to the bill
         public decimal? Tendered { get; set; }       // cash handed over (display change)
         public decimal? ForeignAmount { get; set; }  // optional native-foreign amount

@@ -179,7 +179,7 @@ namespace GarraRia.Core.Services
                         TableId = table?.Id, TableNumber = table?.TableNumber,
                         OrderType = table == null ? "TAKEOUT" : "DINE_IN",
                         OrderNumber = NextOrderNumber(cn, tx, now),
-                        Status = "CONFIRMED",
+                        Status = OrderStatus.Confirmed,
                         KitchenNotes = kitchenNotes,
                         BusinessDate = _settings.Store.BusinessDay(now).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                         CreatedBy = by?.Id, CreatedByName = by?.Name,
@@ -351,11 +351,11 @@ namespace GarraRia.Core.Services
         public void SetStatus(string orderId, string status)
         {
             status = (status ?? "").ToUpperInvariant();
-            if (status != "PENDING" && status != "CONFIRMED" &&
-                status != "COMPLETED" && status != "CANCELLED")
+            if (status != OrderStatus.Pending && status != OrderStatus.Confirmed &&
+                status != OrderStatus.Completed && status != OrderStatus.Cancelled)
                 throw new BusinessException("Error.StatusInvalid");
 
-            if (status == "CANCELLED") { Cancel(orderId, null, null); return; }
+            if (status == OrderStatus.Cancelled) { Cancel(orderId, null, null); return; }
 
             _db.InTransaction((cn, tx) =>
             {
@@ -553,7 +553,7 @@ namespace GarraRia.Core.Services
                         // cost to redeem comes back.
                         int net = order.PointsRedeemed - order.PointsEarned;
                         if (net != 0) MemberService.ApplyPoints(cn, tx, member, net,
-                            "ADJUST", orderId, "Refund " + order.OrderNumber, by.Name);
+                            MemberPointLog.Adjust, orderId, "Refund " + order.OrderNumber, by.Name);
 
                         cn.Execute(
                             "UPDATE members SET total_spent = MAX(0, total_spent - @total), " +
@@ -594,7 +594,7 @@ namespace GarraRia.Core.Services
 
         public void ResolveCardCharge(string id, string status, string note = null)
         {
-            if (status != "REFUNDED" && status != "MANUAL")
+            if (status != CardCharge.Refunded && status != CardCharge.Manual)
                 throw new ArgumentOutOfRangeException("status");
 
             _db.Run(cn => cn.Execute(
@@ -641,7 +641,7 @@ namespace GarraRia.Core.Services
                     var foreign = PaymentMethod.IsForeign(line.Method) ? store.FindForeignCurrency(PaymentMethod.ForeignCode(line.Method)) : null;
 
                     decimal? tendered = foreign != null ? foreign.ToBase(line.ForeignAmount ?? 0)
-                                      : line.Method == "CASH" ? (line.Tendered ?? line.Amount)
+                                      : line.Method == PaymentMethod.Cash ? (line.Tendered ?? line.Amount)
                                       : (decimal?)null;
 
                     Crud.Insert(cn, new Payment
@@ -681,8 +681,8 @@ namespace GarraRia.Core.Services
                 }
 
                 var methods = request.Lines.Select(l => l.Method).Distinct().ToList();
-                string headline = request.IsSplit ? "SPLIT_BILL"
-                                : methods.Count == 1 ? methods[0] : "OTHER";
+                string headline = request.IsSplit ? PaymentMethod.Split
+                                : methods.Count == 1 ? methods[0] : PaymentMethod.Other;
 
                 cn.Execute(
                     "UPDATE orders SET subtotal = @Subtotal, discount_amount = @Discount, tax_amount = @Tax, " +
@@ -703,8 +703,8 @@ namespace GarraRia.Core.Services
                 if (member != null)
                 {
                     int earned = Loyalty.Earn(store, Loyalty.LevelFor(store, member.TotalSpent), amounts.NetSubtotal);
-                    if (redeem > 0) MemberService.ApplyPoints(cn, tx, member, -redeem, "REDEEM", orderId, null, by?.Name);
-                    if (earned > 0) MemberService.ApplyPoints(cn, tx, member, earned, "EARN", orderId, null, by?.Name);
+                    if (redeem > 0) MemberService.ApplyPoints(cn, tx, member, -redeem, MemberPointLog.Redeem, orderId, null, by?.Name);
+                    if (earned > 0) MemberService.ApplyPoints(cn, tx, member, earned, MemberPointLog.Earn, orderId, null, by?.Name);
 
                     cn.Execute(
                         "UPDATE members SET total_spent = total_spent + @total, visit_count = visit_count + 1, " +
@@ -799,7 +799,7 @@ namespace GarraRia.Core.Services
                 : request.Lines.Any(l => l.Amount <= 0) || total != amounts.Total;
             if (mismatch) throw new BusinessException("Error.PaymentMismatch");
 
-            foreach (var line in request.Lines.Where(l => l.Method == "CASH"))
+            foreach (var line in request.Lines.Where(l => l.Method == PaymentMethod.Cash))
                 if (line.Tendered != null && line.Tendered < line.Amount) throw new BusinessException("Error.TenderedLess");
 
             foreach (var line in request.Lines.Where(l => PaymentMethod.IsForeign(l.Method)))

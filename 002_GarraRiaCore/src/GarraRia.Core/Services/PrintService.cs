@@ -93,7 +93,7 @@ namespace GarraRia.Core.Services
         {
             var active = Printers().Where(p => p.IsActive).ToList();
             return active.FirstOrDefault(p => p.Id == _device.Current.ReceiptPrinterId)
-                ?? active.FirstOrDefault(p => p.Location == "FRONT")
+                ?? active.FirstOrDefault(p => p.Location == PrinterLocation.Front)
                 ?? active.FirstOrDefault();
         }
 

@@ -74,7 +74,7 @@ namespace GarraRia.Core.Services
                             "AND pm.status = 'COMPLETED' AND pm.payment_method = @method",
                             new { from, to, method = row.Method });
                     }
-                    var cash = r.Payments.FirstOrDefault(row => row.Method == "CASH") ?? new PaymentBreakdown { Method = "CASH" };
+                    var cash = r.Payments.FirstOrDefault(row => row.Method == PaymentMethod.Cash) ?? new PaymentBreakdown { Method = PaymentMethod.Cash };
                     if (!r.Payments.Contains(cash)) r.Payments.Add(cash);
                     cash.Amount -= fxChange;
                     r.Payments = r.Payments.OrderByDescending(row => row.Amount).ToList();

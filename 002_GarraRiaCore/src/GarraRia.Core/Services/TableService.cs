@@ -58,7 +58,7 @@ namespace GarraRia.Core.Services {
             table.MerchantId = MerchantId;
             table.Local = table.Local.NullIfBlank();
             table.DisplayName = table.DisplayName.NullIfBlank();
-            if (!TableShape.All.Contains(table.TableShape)) table.TableShape = "square";
+            if (!TableShape.All.Contains(table.TableShape)) table.TableShape = TableShape.Square;
             table.UpdatedAt = Clock.Now;
 
             _db.InTransaction((cn, tx) => {
@@ -91,7 +91,7 @@ namespace GarraRia.Core.Services {
         }
 
         /// <summary>Bulk-create numbered tables for onboarding; existing numbers are skipped. Returns how many were added.</summary>
-        public int AddRange(int from, int count, int capacity, string area, string shape = "square") {
+        public int AddRange(int from, int count, int capacity, string area, string shape = TableShape.Square) {
             int added = 0;
             _db.InTransaction((cn, tx) => {
                 for (int n = from; n < from + count; n++) {
