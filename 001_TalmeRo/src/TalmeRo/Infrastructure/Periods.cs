@@ -40,9 +40,8 @@ namespace GarraRia.Infrastructure
         {
             var today = BusinessToday;
             var monthStart = new DateTime(today.Year, today.Month, 1);
-            Func<DateTime, DateTime> nextDay = d => d.AddDays(1);
 
-            to = nextDay(today);
+            to = today.AddDays(1);
             switch (period)
             {
                 case "yesterday":
