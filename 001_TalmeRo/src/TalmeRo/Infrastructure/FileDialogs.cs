@@ -21,7 +21,7 @@ namespace GarraRia.Infrastructure
         private const uint FosPickFolders = 0x00000020;
         private const uint FosForceFileSystem = 0x00000040;
         private const uint FosPathMustExist = 0x00000800;
-        private const uint SigdnFileSysPath = unchecked((uint)0x80058000);
+        private const uint SigdnFileSysPath = 0x80058000;
 
         [DllImport("shell32.dll", EntryPoint = "SHCreateItemFromParsingName", CharSet = CharSet.Unicode)]
         private static extern int SHCreateItemFromParsingName(string path, IntPtr bindContext, [MarshalAs(UnmanagedType.LPStruct)] Guid riid, out IShellItem item);
