@@ -1,7 +1,6 @@
 using System;
 using GarraRia.Core.Payments;
-using D = GarraRia.Core.Devices;
-using I = GarraRia.Core.Payments;
+using GarraRia.Core.Devices;
 
 namespace GarraRia.Infrastructure
 {
@@ -9,7 +8,7 @@ namespace GarraRia.Infrastructure
     public static class CardTerminals
     {
         /// <summary>The configured card terminal, null when none is configured.</summary>
-        public static I.ICardTerminal Current => GarraRia.Devices.DeviceManager.CardTerminal;
+        public static ICardTerminal Current => GarraRia.Devices.DeviceManager.CardTerminal;
 
         /// <summary>True when a card terminal is configured.</summary>
         public static bool IsEnabled => Current != null;
@@ -17,11 +16,11 @@ namespace GarraRia.Infrastructure
         /// <summary>True when the given payment method is the one set up for the card terminal.</summary>
         public static bool Handles(string method) =>
             Current != null
-            && string.Equals(method, ((D.IDevice)Current).Setup.Get("paymentMethod"),
+            && string.Equals(method, ((IDevice)Current).Setup.Get("paymentMethod"),
                 StringComparison.OrdinalIgnoreCase);
 
         /// <summary>True when a payment reference has the card terminal's reference format.</summary>
         public static bool IsTerminalReference(string reference) =>
-            I.CardTerminalReference.TryParse(reference, out _, out _);
+            CardTerminalReference.TryParse(reference, out _, out _);
     }
 }
