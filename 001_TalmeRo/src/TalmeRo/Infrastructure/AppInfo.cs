@@ -28,7 +28,7 @@ namespace GarraRia.Infrastructure
 
         /// <summary>Where the installer of a given version can be downloaded</summary>
         public static string InstallerUrl(string version) =>
-            "https://download.vendor.example/TalmeRo-" + version + "-Setup.exe";
+            UpdateBaseUrl + "TalmeRo-" + version + "-Setup.exe";
 
         /// <summary>The copyright line with the year taken from the running date.</summary>
         public static string Copyright => $"© {DateTime.Now.Year} {Company} All rights reserved.";
