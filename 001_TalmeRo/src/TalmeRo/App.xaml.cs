@@ -38,7 +38,7 @@ namespace GarraRia
             {
                 if (!ActivateRunningInstance())
                     MessageBox.Show("TalmeRo is already running.",
-                        "TalmeRo", MessageBoxButton.OK, MessageBoxImage.Information);
+                        AppInfo.ProductName, MessageBoxButton.OK, MessageBoxImage.Information);
                 Shutdown();
                 return;
             }
@@ -54,7 +54,7 @@ namespace GarraRia
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Cannot open the data folder:\n\n" + ex.Message, "TalmeRo", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Cannot open the data folder:\n\n" + ex.Message, AppInfo.ProductName, MessageBoxButton.OK, MessageBoxImage.Error);
                 Shutdown(1);
                 return;
             }
@@ -78,7 +78,7 @@ namespace GarraRia
             {
                 Log.Error("Native module: " + NativeEngine.LoadError, null);
                 MessageBox.Show(Loc.F("Startup.NativeMissing", NativeEngine.LoadError),
-                    "TalmeRo", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppInfo.ProductName, MessageBoxButton.OK, MessageBoxImage.Error);
                 Shutdown(1);
                 return;
             }
@@ -146,7 +146,7 @@ namespace GarraRia
             {
                 Log.Error("Startup failed", ex);
                 MessageBox.Show(Loc.T("Startup.DbTooNew") + "\n\n" + ex.Message + "\n\n" +
-                    Loc.T("Startup.DataUnchanged"), "TalmeRo", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    Loc.T("Startup.DataUnchanged"), AppInfo.ProductName, MessageBoxButton.OK, MessageBoxImage.Warning);
                 Shutdown(1);
                 return null;
             }
@@ -154,7 +154,7 @@ namespace GarraRia
             {
                 Log.Error("Startup failed", ex);
                 MessageBox.Show(Loc.T("Startup.DbOpenFailed") + "\n\n" + ex.Message,
-                    "TalmeRo", MessageBoxButton.OK, MessageBoxImage.Error);
+                    AppInfo.ProductName, MessageBoxButton.OK, MessageBoxImage.Error);
                 Shutdown(1);
                 return null;
             }
@@ -208,9 +208,9 @@ namespace GarraRia
                 // If the modal itself fails, fall back to a plain message box, owned by the main window when it is visible.
                 Window? owner = MainWindow is { IsVisible: true } ? MainWindow : null;
                 if (owner != null)
-                    MessageBox.Show(owner, e.Exception.Message, "TalmeRo", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(owner, e.Exception.Message, AppInfo.ProductName, MessageBoxButton.OK, MessageBoxImage.Error);
                 else
-                    MessageBox.Show(e.Exception.Message, "TalmeRo", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(e.Exception.Message, AppInfo.ProductName, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
