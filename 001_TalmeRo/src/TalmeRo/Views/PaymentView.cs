@@ -150,10 +150,10 @@ public partial class PaymentView : UserControl
 
     // ------------------------------------------------------------------ clicks
 
-    private void OnPickDiscount(object sender, MouseButtonEventArgs e) => _vm.ActiveInput = "discount";
-    private void OnPickTip(object sender, MouseButtonEventArgs e) => _vm.ActiveInput = "tip";
-    private void OnPickTender(object sender, MouseButtonEventArgs e) => _vm.ActiveInput = "tender";
-    private void OnPickRedeem(object sender, MouseButtonEventArgs e) => _vm.ActiveInput = "redeem";
+    private void OnPickDiscount(object sender, MouseButtonEventArgs e) => _vm.ActiveInput = PaymentViewModel.InputDiscount;
+    private void OnPickTip(object sender, MouseButtonEventArgs e) => _vm.ActiveInput = PaymentViewModel.InputTip;
+    private void OnPickTender(object sender, MouseButtonEventArgs e) => _vm.ActiveInput = PaymentViewModel.InputTender;
+    private void OnPickRedeem(object sender, MouseButtonEventArgs e) => _vm.ActiveInput = PaymentViewModel.InputRedeem;
 
     private void OnPickMember(object sender, RoutedEventArgs e)
     {
@@ -172,7 +172,7 @@ public partial class PaymentView : UserControl
     private void OnRemoveMember(object sender, RoutedEventArgs e)
     {
         _vm.ClearMember();
-        if (_vm.ActiveInput == "redeem") _vm.ActiveInput = "tender";
+        if (_vm.ActiveInput == PaymentViewModel.InputRedeem) _vm.ActiveInput = PaymentViewModel.InputTender;
     }
 
     private void OnMaxRedeem(object sender, RoutedEventArgs e) => _vm.UseMaxPoints();
@@ -180,7 +180,7 @@ public partial class PaymentView : UserControl
     private void OnDiscountMode(object sender, RoutedEventArgs e)
     {
         _vm.DiscountIsPercent = DiscountPercent.IsChecked ?? false;
-        _vm.ActiveInput = "discount";
+        _vm.ActiveInput = PaymentViewModel.InputDiscount;
     }
 
     private void OnTip(object sender, RoutedEventArgs e)
@@ -191,7 +191,7 @@ public partial class PaymentView : UserControl
     private void Append(string key)
     {
         var text = _vm.ActiveText ?? "";
-        if (_vm.ActiveInput == "redeem")
+        if (_vm.ActiveInput == PaymentViewModel.InputRedeem)
         {
             // Whole points only, with a sane ceiling.
             if (key == "." || text.Length + key.Length > 7) return;
@@ -218,7 +218,7 @@ public partial class PaymentView : UserControl
             text += key;
         }
 
-        if (_vm.ActiveInput == "discount"
+        if (_vm.ActiveInput == PaymentViewModel.InputDiscount
             && _vm.DiscountIsPercent
             && Parse.TryDecimal(text, out var percent) && percent > 100m)
             text = "100";
