@@ -80,7 +80,7 @@ namespace GarraRia.Views
             Refresh();
             if (failureLockedThePad)
             {
-                Log.Info("PIN unlock turned off after " + 5
+                Log.Info("PIN unlock turned off after " + UserService.MaxPinFailures
                     + " wrong PINs");
                 SetMode(password: true);
             }
