@@ -5,7 +5,6 @@ using GarraRia.CustomControl;
 using GarraRia.Core.Services;
 using GarraRia.Devices;
 using GarraRia.Infrastructure;
-using ControlMargin = GarraRia.CustomControl.ControlHelper;
 
 namespace GarraRia.Views;
 
@@ -76,7 +75,7 @@ public partial class LoginWindow : AppWindow
     void OnTheme(object sender, RoutedEventArgs e) => ThemeManager.Toggle();
 
     void UpdateThemeIcon() =>
-        ControlMargin.SetIcon(ThemeButton, (System.Windows.Media.Geometry)FindResource(
+        ControlHelper.SetIcon(ThemeButton, (System.Windows.Media.Geometry)FindResource(
             ThemeManager.IsDark ? "Icon.Sun" : "Icon.Moon"));
 
     void UpdateVersionText() =>
