@@ -17,8 +17,6 @@ namespace GarraRia.Views
     /// </summary>
     public partial class SetupWindow : AppWindow
     {
-        private const string BlankTemplateId = "e1b10000-0000-4000-a000-000000000000";
-
         private readonly StackPanel[] _steps;
         private int _step;
         private readonly List<StoreTemplate> _templates = SetupService.Templates();
@@ -62,7 +60,7 @@ namespace GarraRia.Views
             };
             var tiles = new[] { "Blue", "Emerald", "Amber", "Rose", "Indigo" };
             int n = 0;
-            foreach (var t in _templates.OrderBy(t => t.Id == BlankTemplateId ? 1 : 0))
+            foreach (var t in _templates.OrderBy(t => t.Id == SetupService.BlankTemplateId ? 1 : 0))
             {
                 string tile = tiles[n++ % tiles.Length];
                 var rb = new RadioButton
@@ -91,7 +89,7 @@ namespace GarraRia.Views
                 };
                 var hint = new TextBlock
                 {
-                    Text = t.Id == BlankTemplateId
+                    Text = t.Id == SetupService.BlankTemplateId
                         ? Loc.T("Setup.TypeHint.blank")
                         : Loc.F("Setup.TypeHint", t.Categories.Count, t.ItemCount),
                     FontSize = 12, TextWrapping = TextWrapping.Wrap,
@@ -127,11 +125,11 @@ namespace GarraRia.Views
             AppHost.Device.Current.Language = lang;
             AppHost.Device.Save(null);
             if (_steps == null) return;
-            var type = SelectedTemplateId();
+            var templateId = SelectedTemplateId();
             TemplatePanel.Children.Clear();
             BuildTemplateCards();
             foreach (RadioButton rb in TemplatePanel.Children.OfType<RadioButton>())
-                rb.IsChecked = (string)rb.Tag == type;
+                rb.IsChecked = (string)rb.Tag == templateId;
             Show(_step);
         }
 
