@@ -37,11 +37,10 @@ namespace GarraRia.ViewModels
 
         public void Load()
         {
-            var services = AppHost.Services;
             _loadedDate = Periods.BusinessToday;
             CanManage = AppHost.IsAtLeast(UserRole.Manager);
 
-            Data = services.Reports.Dashboard();
+            Data = AppHost.Services.Reports.Dashboard();
             Recent = Data.Recent.Select(o => new OrderRow(o)).ToList();
 
             LoadHero();

@@ -532,9 +532,8 @@ namespace GarraRia.ViewModels
             // Redeeming points is a discount: it happens before tax and tip.
             int points;
             int.TryParse(_redeemText, out points);
-            StoreSettings s = AppHost.Store;
             int maxPoints = MaxRedeemable;
-            _redeemPoints = (_member == null || points < s.MinRedeemPoints || maxPoints == 0)
+            _redeemPoints = (_member == null || points < AppHost.Store.MinRedeemPoints || maxPoints == 0)
                 ? 0 : Math.Min(points, maxPoints);
             if (_redeemPoints > 0 && _redeemPoints != points) _redeemText = _redeemPoints.ToString();
             computedDiscount = Math.Min(_subtotal, computedDiscount + RedeemAmount);

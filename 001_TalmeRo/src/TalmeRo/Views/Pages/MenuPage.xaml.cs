@@ -25,8 +25,7 @@ namespace GarraRia.Views.Pages
 
         private void Load()
         {
-            var service = AppHost.Services.Menu;
-            _categories = service.Categories(true);
+            _categories = AppHost.Services.Menu.Categories(true);
             ShowTab();
         }
 

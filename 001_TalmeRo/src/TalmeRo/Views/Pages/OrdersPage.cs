@@ -46,8 +46,7 @@ namespace GarraRia.Views.Pages
                 Status = status, From = from, To = to, Search = SearchBox.Text,
                 IncludeOpen = status == "ALL" || status == "LIVE"
             };
-            var orders = AppHost.Services.Orders.Search(filter);
-            _rows = orders.Select(o => new OrderRow(o)).ToList();
+            _rows = AppHost.Services.Orders.Search(filter).Select(o => new OrderRow(o)).ToList();
             Grid.ItemsSource = _rows;
             EmptyBox.Visibility = _rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
