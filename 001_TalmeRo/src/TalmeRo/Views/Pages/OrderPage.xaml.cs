@@ -349,7 +349,7 @@ public partial class OrderPage
                 },
             },
         };
-        ControlHelperIcon(_takeout ? "Icon.ShoppingBag" : "Icon.Table2");
+        SetTableButtonIcon(_takeout ? "Icon.ShoppingBag" : "Icon.Table2");
 
         var open = _tableId is null ? null : AppHost.Services.Orders.OpenOrderOfTable(_tableId);
         if (open != null && open.Items.Any(i => !i.IsVoided))
@@ -362,7 +362,7 @@ public partial class OrderPage
         UpdateCart();
     }
 
-    private void ControlHelperIcon(string key)
+    private void SetTableButtonIcon(string key)
     {
         CustomControl.ControlHelper.SetIcon(TableButton, (System.Windows.Media.Geometry)FindResource(key));
     }
