@@ -329,16 +329,16 @@ namespace GarraRia.Views.Pages
 
             // A table with an open bill may only be reset with a manager's PIN, and the reset is then
             // recorded under that manager. A table without an open bill is reset by the signed-in user.
-            User? reader = AppHost.CurrentUser;
+            User? resetBy = AppHost.CurrentUser;
             if (AppHost.Services.Tables.HasOpenBill(card.Id))
             {
-                reader = ManagerPinDialog.Authorize(Loc.F("Tables.ResetNeedsManager", card.Name));
-                if (reader == null) return;
+                resetBy = ManagerPinDialog.Authorize(Loc.F("Tables.ResetNeedsManager", card.Name));
+                if (resetBy == null) return;
             }
 
-            if (Prompt.Try(() => AppHost.Services.Tables.Reset(card.Id, reader!)))
+            if (Prompt.Try(() => AppHost.Services.Tables.Reset(card.Id, resetBy!)))
             {
-                Log.Info($"Table {card.Name} reset by {reader?.Username} (signed in: {AppHost.CurrentUser?.Username})");
+                Log.Info($"Table {card.Name} reset by {resetBy?.Username} (signed in: {AppHost.CurrentUser?.Username})");
                 Toast.Success(Loc.F("Tables.ResetDone", card.Name));
                 Load();
             }
