@@ -354,8 +354,7 @@ namespace GarraRia.Views
 
         private void OnAbout(object sender, RoutedEventArgs e)
         {
-            var dlg = new Dialogs.AboutDialog();
-            dlg.ShowModal();
+            new Dialogs.AboutDialog().ShowModal();
         }
         private void OnMenu(object sender, RoutedEventArgs e)
         {
