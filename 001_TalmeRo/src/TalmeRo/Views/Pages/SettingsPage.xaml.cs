@@ -36,7 +36,7 @@ namespace GarraRia.Views.Pages
                 "general" => new GeneralSection(),
                 "users" => new UsersSection(),
                 "data" => new DataSection(),
-                _ => (UserControl)new StoreSection()
+                _ => new StoreSection()
             };
             Scroller.ScrollToTop();
         }
