@@ -11,12 +11,10 @@ namespace GarraRia.Views.Dialogs
     /// <summary>恢复出厂：先本地备份，再按选定的店型模板重建门店数据。</summary>
     public partial class ResetStoreDialog : DialogWindow
     {
-        private const string BlankTemplateId = "e1b10000-0000-4000-a000-000000000000";
-
         public ResetStoreDialog()
         {
             InitializeComponent();
-            foreach (var tpl in SetupService.Templates().OrderBy(t => t.Id == BlankTemplateId ? 1 : 0))
+            foreach (var tpl in SetupService.Templates().OrderBy(t => t.Id == SetupService.BlankTemplateId ? 1 : 0))
             {
                 var title = new TextBlock
                 {
@@ -25,7 +23,7 @@ namespace GarraRia.Views.Dialogs
                 };
                 var hint = new TextBlock
                 {
-                    Text = tpl.Id == BlankTemplateId
+                    Text = tpl.Id == SetupService.BlankTemplateId
                         ? Loc.T("Setup.TypeHint.blank")
                         : Loc.F("Setup.TypeHint", tpl.Categories.Count, tpl.ItemCount),
                     Style = (Style)FindResource("Hint"), TextWrapping = TextWrapping.Wrap
