@@ -90,9 +90,8 @@ public partial class OrderDetailDialog
         PaymentsHost.Children.Clear();
         foreach (var p in _order.Payments)
         {
-            var line = Total(Loc.PaymentName(p.PaymentMethod) + (string.IsNullOrEmpty(p.ParticipantNickname) ? "" : " · " + p.ParticipantNickname),
-                             Loc.Money(p.Amount));
-            PaymentsHost.Children.Add(line);
+            PaymentsHost.Children.Add(Total(Loc.PaymentName(p.PaymentMethod) + (string.IsNullOrEmpty(p.ParticipantNickname) ? "" : " · " + p.ParticipantNickname),
+                             Loc.Money(p.Amount)));
             if (p.ChangeAmount.GetValueOrDefault() > 0)
                 PaymentsHost.Children.Add(Total("    " + Loc.T("Payment.ChangeDue"), Loc.Money(p.ChangeAmount.Value), muted: true));
         }
@@ -207,7 +206,7 @@ public partial class OrderDetailDialog
         RefundButton.Visibility = _order.Paid && !_order.IsRefunded ? Visibility.Visible : Visibility.Collapsed;
         KitchenButton.Visibility = _order.Items.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
-        if (_order.Status == "PENDING")
+        if (_order.Status == OrderStatus.Pending)
         {
             PrimaryButton.Content = Loc.T("Orders.Confirm");
             PrimaryButton.IsEnabled = true;
@@ -226,9 +225,9 @@ public partial class OrderDetailDialog
 
     private void OnPrimary(object sender, RoutedEventArgs e)
     {
-        if (_order.Status == "PENDING")
+        if (_order.Status == OrderStatus.Pending)
         {
-            if (Prompt.Try(() => AppHost.Services.Orders.SetStatus(_orderId, "CONFIRMED")))
+            if (Prompt.Try(() => AppHost.Services.Orders.SetStatus(_orderId, OrderStatus.Confirmed)))
             {
                 Log.Info("Order " + _order.OrderNumber + " confirmed by " + AppHost.CurrentUser?.Username);
                 Reload();
