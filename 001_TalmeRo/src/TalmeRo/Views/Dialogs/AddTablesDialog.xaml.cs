@@ -27,7 +27,7 @@ namespace GarraRia.Views.Dialogs
 			int added = 0;
 			if (!Prompt.Try(() => added = AppHost.Services.Tables.AddRange(
 				(int)(FromBox.Value ?? 1), (int)(CountBox.Value ?? 1),
-				(int)(CapacityBox.Value ?? 4), AreaBox.Text, "square")))
+				(int)(CapacityBox.Value ?? 4), AreaBox.Text, Core.Models.TableShape.Square)))
 				return;
 			Toast.Success(Loc.F("Tables.AddedN", added));
 			Accept();

@@ -27,7 +27,7 @@ namespace GarraRia.Views.Dialogs
             DisplayBox.Text = _edit.DisplayName;
             AreaBox.ItemsSource = AppHost.Services.Tables.Areas();
             AreaBox.Text = _edit.Local ?? "";
-            string shape = (_edit.TableShape ?? "square").ToLowerInvariant();
+            string shape = (_edit.TableShape ?? TableShape.Square).ToLowerInvariant();
             foreach (var r in new[] { SquareShape, RoundShape, RectShape, BarShape })
                 r.IsChecked = (string)r.Tag == shape;
             if (!new[] { SquareShape, RoundShape, RectShape, BarShape }.Any(r => r.IsChecked == true))
