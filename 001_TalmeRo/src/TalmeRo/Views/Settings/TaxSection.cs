@@ -43,7 +43,7 @@ namespace GarraRia.Views.Settings
         private System.Collections.Generic.List<TaxItem> Items() => _rows.Select(r => new TaxItem
         {
             Name = r.Name?.Trim(),
-            Type = r.TypeIndex == 0 ? "PERCENTAGE" : "FIXED",
+            Type = r.TypeIndex == 0 ? TaxItem.Percentage : TaxItem.Fixed,
             Value = r.Value ?? 0m,
             LicenseNumber = r.LicenseNumber
         }).ToList();
