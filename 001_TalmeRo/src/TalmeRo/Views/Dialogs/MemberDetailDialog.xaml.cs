@@ -41,8 +41,8 @@ namespace GarraRia.Views.Dialogs
                 .Where(s => !string.IsNullOrEmpty(s)));
 
             LevelText.Text = row.LevelText;
-            LevelBadge.Style = (Style)FindResource(row.Level == 2 ? "Badge.Warning"
-                : row.Level == 1 ? "Badge.Info" : "Badge");
+            LevelBadge.Style = (Style)FindResource(row.Level == Loyalty.Gold ? "Badge.Warning"
+                : row.Level == Loyalty.Silver ? "Badge.Info" : "Badge");
 
             PointsCard.Value = member.Points.ToString("N0", Loc.Culture);
             SpentCard.Value = Loc.Money(member.TotalSpent);
@@ -52,9 +52,9 @@ namespace GarraRia.Views.Dialogs
             LastCard.Value = member.LastVisitAt.HasValue ? member.LastVisitAt.Value.ToString(pattern, Loc.Culture) : "-";
 
             NextLevelText.Visibility = settings.LoyaltyEnabled ? Visibility.Visible : Visibility.Collapsed;
-            NextLevelText.Text = row.Level >= 2
+            NextLevelText.Text = row.Level >= Loyalty.Gold
                 ? Loc.F("Member.TopLevel", Loyalty.Multiplier(settings, row.Level))
-                : Loc.F("Member.NextLevel", Loc.Money((row.Level == 0 ? settings.SilverMinSpent : settings.GoldMinSpent) - member.TotalSpent),
+                : Loc.F("Member.NextLevel", Loc.Money((row.Level == Loyalty.Standard ? settings.SilverMinSpent : settings.GoldMinSpent) - member.TotalSpent),
                     MemberRow.LevelName(row.Level + 1));
 
             NotesText.Text = member.Notes;
