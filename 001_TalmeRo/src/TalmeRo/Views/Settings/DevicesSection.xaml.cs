@@ -10,7 +10,7 @@ namespace GarraRia.Views.Settings
 {
     public partial class DevicesSection
     {
-        private static readonly string[] Roles = { "cashDrawer", "screen", "cardTerminal" };
+        private static readonly string[] Roles = DeviceRoles.All;
 
         public DevicesSection()
         {

@@ -152,18 +152,18 @@ namespace GarraRia.Views.Settings
 			return profile is null ? null : DeviceManager.SetupFor( Role, profile, FormOf( profile ).CurrentValues() );
 		}
 
-		private static bool IsLocalLookup( string lookup ) => lookup == "serialPorts" || lookup == "paymentMethods" || lookup == "printers";
+		private static bool IsLocalLookup( string lookup ) => lookup == DeviceFields.LookupSerialPorts || lookup == DeviceFields.LookupPaymentMethods || lookup == DeviceFields.LookupPrinters;
 
 		/// <summary>A driver's answers to a field's question (serial ports and payment methods are local).</summary>
 		private async Task<IList<KeyValuePair<string, string>>> LookupAsync( DeviceProfile profile, string lookup, Dictionary<string, string> values )
 		{
 			switch ( lookup )
 			{
-				case "serialPorts":
+				case DeviceFields.LookupSerialPorts:
 					return System.IO.Ports.SerialPort.GetPortNames().Distinct().OrderBy( p => p.Length ).ThenBy( p => p ).Select( p => new KeyValuePair<string, string>( p, p ) ).ToList();
-				case "paymentMethods":
-					return Core.Models.PaymentMethod.Single.Where( m => m != "CASH" ).Select( m => new KeyValuePair<string, string>( m, Loc.PaymentName( m ) ) ).ToList();
-				case "printers":
+				case DeviceFields.LookupPaymentMethods:
+					return Core.Models.PaymentMethod.Single.Where( m => m != Core.Models.PaymentMethod.Cash ).Select( m => new KeyValuePair<string, string>( m, Loc.PaymentName( m ) ) ).ToList();
+				case DeviceFields.LookupPrinters:
 					return Core.Printing.RawPrinter.InstalledPrinters().Select( p => new KeyValuePair<string, string>( p, p ) ).ToList();
 			}
 			using ( var device = DeviceManager.Factory.Create( DeviceManager.SetupFor( Role, profile, values ) ) )

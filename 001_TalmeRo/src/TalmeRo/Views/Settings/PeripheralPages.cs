@@ -40,12 +40,12 @@ namespace GarraRia.Views.Settings
 				Prompt.Info( DeviceManager.StatusLine( device ), title );
 				return;
 			}
-			if ( role == "cashDrawer" )
+			if ( role == DeviceRoles.CashDrawer )
 			{
 				PrintJobs.Drawer();
 				return;
 			}
-			if ( role == "cardTerminal" )
+			if ( role == DeviceRoles.CardTerminal )
 			{
 				var terminal = DeviceManager.CardTerminal;
 				try
