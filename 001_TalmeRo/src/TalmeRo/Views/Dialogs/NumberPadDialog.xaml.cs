@@ -40,7 +40,7 @@ namespace GarraRia.Views.Dialogs
         public static decimal? Ask(string title, decimal initial, int decimals)
         {
             var dialog = new NumberPadDialog(title, initial, decimals);
-            return dialog.ShowModal() ? dialog.Value : (decimal?)null;
+            return dialog.ShowModal() ? dialog.Value : null;
         }
 
         private void Refresh()

@@ -118,8 +118,7 @@ namespace GarraRia.Views.Settings
                         SelectedValuePath = nameof(KeyValuePair<string, string>.Key),
                         ItemsSource = f.Options.Select(o => new KeyValuePair<string, string>(o.Value, OptionLabel(o))).ToList()
                     };
-                    var boxChoice = row.ChoiceBox;
-                    boxChoice.SelectedValue = f.Options.Any(o => string.Equals(o.Value, value, StringComparison.OrdinalIgnoreCase))
+                    row.ChoiceBox.SelectedValue = f.Options.Any(o => string.Equals(o.Value, value, StringComparison.OrdinalIgnoreCase))
                         ? f.Options.First(o => string.Equals(o.Value, value, StringComparison.OrdinalIgnoreCase)).Value
                         : f.Options[0].Value;
                     row.ChoiceBox.SelectionChanged += (s, e) => UpdateVisibility();
