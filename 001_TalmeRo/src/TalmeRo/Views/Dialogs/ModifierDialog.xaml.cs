@@ -113,7 +113,7 @@ public partial class ModifierDialog : DialogWindow
             group.IsRequired ? "Brush.DangerText" : "Brush.TextMuted");
         badge.Child = badgeText;
 
-        var header2 = new TextBlock
+        var nameText = new TextBlock
         {
             Text = group.Name,
             FontWeight = FontWeights.SemiBold,
@@ -129,7 +129,7 @@ public partial class ModifierDialog : DialogWindow
         };
 
         var left = new StackPanel { Orientation = Orientation.Horizontal };
-        left.Children.Add(header2);
+        left.Children.Add(nameText);
         left.Children.Add(badge);
         left.Children.Add(ruleText);
 

@@ -98,13 +98,13 @@ namespace GarraRia.Views.Dialogs
         /// <summary>按当前模式切换每行显示「计算器给的份额」还是「手填输入框」。</summary>
         private void ApplyMode()
         {
-            var custom = IsEqual;
+            var equalMode = IsEqual;
             var equal = OrderCalculator.SplitEqually(_total, _count);
             for (var i = 0; i < _count; i++)
             {
-                _equalTexts[i].Visibility = custom ? Visibility.Visible : Visibility.Collapsed;
-                _amountBoxes[i].Visibility = custom ? Visibility.Collapsed : Visibility.Visible;
-                if (custom) _amountBoxes[i].Text = Parse.FormatMoney(equal[i]);
+                _equalTexts[i].Visibility = equalMode ? Visibility.Visible : Visibility.Collapsed;
+                _amountBoxes[i].Visibility = equalMode ? Visibility.Collapsed : Visibility.Visible;
+                if (equalMode) _amountBoxes[i].Text = Parse.FormatMoney(equal[i]);
             }
             UpdateRemaining();
         }

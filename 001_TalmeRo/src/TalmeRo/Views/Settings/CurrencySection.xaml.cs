@@ -105,11 +105,11 @@ namespace GarraRia.Views.Settings
                 get
                 {
                     string name;
-                    string name2 = Names.TryGetValue(CleanCode, out name) ? name : "";
+                    string currencyName = Names.TryGetValue(CleanCode, out name) ? name : "";
                     string rate = string.IsNullOrEmpty(CleanCode) || Rate == null || Rate <= 0 ? ""
                         : "1 " + BaseCode + " = " + (1 / Rate.Value).ToString(
                             "0.######", Infrastructure.Loc.Culture) + " " + CleanCode;
-                    return string.Join("  ·  ", new[] { name2, rate }.Where(x => x.Length > 0));
+                    return string.Join("  ·  ", new[] { currencyName, rate }.Where(x => x.Length > 0));
                 }
             }
         }
@@ -124,8 +124,8 @@ namespace GarraRia.Views.Settings
         public CurrencySection()
         {
             Infrastructure.AppHost.Services.Settings.Reload();
-            var merchant = AppHost.Merchant?.CurrencyCode;
-            _baseCode = string.IsNullOrWhiteSpace(merchant) ? "" : merchant.Trim().ToUpperInvariant();
+            var merchantCurrency = AppHost.Merchant?.CurrencyCode;
+            _baseCode = string.IsNullOrWhiteSpace(merchantCurrency) ? "" : merchantCurrency.Trim().ToUpperInvariant();
 
             Known = Names.Where(n => n.Key != _baseCode)
                          .OrderBy(n => { var i = Array.IndexOf(Common, n.Key); return i < 0 ? 100 : i; })
