@@ -66,7 +66,7 @@ namespace GarraRia.Infrastructure
         /// <summary>Reports, exports and the rest of the analysis.</summary>
         public static bool CanExport => IsAtLeast(UserRole.Manager);
 
-        /// <summary>Daily closing and cash actions — at least supervisor.</summary>
+        /// <summary>Daily closing and cash actions — at least manager.</summary>
         public static bool CanManage => IsAtLeast(UserRole.Manager);
     }
 

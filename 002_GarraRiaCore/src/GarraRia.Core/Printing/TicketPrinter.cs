@@ -20,9 +20,9 @@ namespace GarraRia.Core.Printing
         {
             switch (method)
             {
-                case PaymentMethod.Cash:        return Cash;
-                case PaymentMethod.Card: return Card;
-                case PaymentMethod.Qr:      return Qr;
+                case PaymentMethod.Cash:  return Cash;
+                case PaymentMethod.Card:  return Card;
+                case PaymentMethod.Qr:    return Qr;
                 case PaymentMethod.Split:  return SplitBill;
             }
             if (PaymentMethod.IsForeign(method)) return Cash + " (" + PaymentMethod.ForeignCode(method) + ")";

@@ -2,7 +2,7 @@ using System;
 
 namespace GarraRia.Core.Services
 {
-    /// <summary>What <see cref="OrderService.Search"/> returns.</summary>
+    /// <summary>What <see cref="OrderService.Search"/> looks for.</summary>
     public class OrderFilter
     {
         /// <summary>ALL (also when null), LIVE (neither completed nor cancelled), or one status.</summary>

@@ -91,7 +91,7 @@ public partial class OrderDetailDialog
         foreach (var p in _order.Payments)
         {
             PaymentsHost.Children.Add(Total(Loc.PaymentName(p.PaymentMethod) + (string.IsNullOrEmpty(p.ParticipantNickname) ? "" : " · " + p.ParticipantNickname),
-                             Loc.Money(p.Amount)));
+                                            Loc.Money(p.Amount)));
             if (p.ChangeAmount.GetValueOrDefault() > 0)
                 PaymentsHost.Children.Add(Total("    " + Loc.T("Payment.ChangeDue"), Loc.Money(p.ChangeAmount.Value), muted: true));
         }
