@@ -403,11 +403,7 @@ namespace GarraRia.Core.Services
                     new { notes = reasonText, name = by.Name, now = Clock.Now, orderId }, tx);
 
                 // Take back what the live lines added to the sales counts, as void and refund do.
-                cn.Execute(
-                    "UPDATE items SET total_sold = MAX(0, total_sold - (SELECT COALESCE(SUM(oi.quantity), 0) " +
-                    "FROM order_items oi WHERE oi.order_id = @orderId AND oi.item_id = items.id AND oi.preparation_status <> 'CANCELLED')) " +
-                    "WHERE id IN (SELECT item_id FROM order_items WHERE order_id = @orderId AND item_id IS NOT NULL)",
-                    new { orderId }, tx);
+                BackOutSales(cn, tx, orderId);
 
                 FreeTable(cn, tx, o, "CLOSE", by);
             });
@@ -499,6 +495,16 @@ namespace GarraRia.Core.Services
                 new { round, now = Clock.Now, orderId }));
         }
 
+        /// <summary>Take back what this sale added to the sales counts, leaving voided lines out.</summary>
+        private static void BackOutSales(IDbConnection cn, IDbTransaction tx, string orderId)
+        {
+            cn.Execute(
+                "UPDATE items SET total_sold = MAX(0, total_sold - (SELECT COALESCE(SUM(oi.quantity), 0) " +
+                "FROM order_items oi WHERE oi.order_id = @orderId AND oi.item_id = items.id AND oi.preparation_status <> 'CANCELLED')) " +
+                "WHERE id IN (SELECT item_id FROM order_items WHERE order_id = @orderId AND item_id IS NOT NULL)",
+                new { orderId }, tx);
+        }
+
         /// <summary>Release the order's table unless another live order is still on it.</summary>
         private void FreeTable(IDbConnection cn, IDbTransaction tx, Order order, string operation, User by)
         {
@@ -537,12 +543,7 @@ namespace GarraRia.Core.Services
                     new { now, name = by.Name, reason = reason.Trim(), orderId }, tx);
                 cn.Execute("UPDATE payments SET status = 'REFUNDED', updated_at = @now WHERE order_id = @orderId", new { now, orderId }, tx);
 
-                // Take back what this sale added to the sales counts, leaving voided lines out.
-                cn.Execute(
-                    "UPDATE items SET total_sold = MAX(0, total_sold - (SELECT COALESCE(SUM(oi.quantity), 0) " +
-                    "FROM order_items oi WHERE oi.order_id = @orderId AND oi.item_id = items.id AND oi.preparation_status <> 'CANCELLED')) " +
-                    "WHERE id IN (SELECT item_id FROM order_items WHERE order_id = @orderId AND item_id IS NOT NULL)",
-                    new { orderId }, tx);
+                BackOutSales(cn, tx, orderId);
 
                 if (order.MemberId != null)
                 {
